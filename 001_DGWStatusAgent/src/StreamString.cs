@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Runtime.Remoting;
+using log4net;
+using log4net.Config;
+
+namespace DGWStatusAgent
+{
+    /// <summary>
+    /// Frames each string as a two-byte big-endian length followed by UTF-16 little-endian bytes.
+    /// For example, "Hi" is written as 00 04 and then four data bytes.
+    /// </summary>
+    public class StreamString
+    {
+        private Stream ioStream;
+        private UnicodeEncoding streamEncoding;
+
+        public StreamString(Stream ioStream)
+        {
+            this.ioStream = ioStream;
+            streamEncoding = new UnicodeEncoding();
+        }
+
+        public string ReadString()
+        {
+            int len = 0;
+            int tmp = 0;
+
+            tmp = ioStream.ReadByte();
+            len = tmp * 256;
+            len += ioStream.ReadByte();
+            byte[] inBuffer = new byte[len];
+            ioStream.Read(inBuffer, 0, len);
+
+            return streamEncoding.GetString(inBuffer);
+        }
+
+        public int WriteString(string outString)
+        {
+            byte[] outBuffer = streamEncoding.GetBytes(outString);
+            int len = outBuffer.Length;
+            // Lengths above 65535 are clipped so the count fits in the two prefix bytes. Only that
+            // many bytes are written.
+            if (len > UInt16.MaxValue)
+            {
+                len = (int)UInt16.MaxValue;
+            }
+            ioStream.WriteByte((byte)(len / 256));
+            ioStream.WriteByte((byte)(len & 255));
+            ioStream.Write(outBuffer, 0, len);
+            ioStream.Flush();
+
+            return outBuffer.Length + 2;
+        }
+    }
+}

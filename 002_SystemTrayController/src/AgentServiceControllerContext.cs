@@ -1,0 +1,495 @@
+using DGWStatusAgent;
+using System;
+using System.Drawing;
+using System.ServiceProcess;
+using System.Windows.Forms;
+using System.Management;
+using Microsoft.Win32;
+using System.IO;
+using System.Diagnostics;
+using System.Threading;
+
+namespace SystemTrayController
+{
+    /// <summary>
+    /// Tray-only application context: it owns the notify icon and its menus, listens on the pipe
+    /// for gateway status and watches the service through WMI, with no main form.
+    /// </summary>
+    internal class AgentServiceControllerContext : ApplicationContext
+    {
+        private NotifyIcon _notifyIcon;
+        private MenuItem _gwMenuItem, _primaryGWMenuItem, _secondaryGWMenuItem;
+        private MenuItem _logSvcMenuItem, _logLevel1SvcMenuItem, _logLevel2SvcMenuItem, _logLevel3SvcMenuItem;
+        private MenuItem _openLogFolderMenuItem;
+        private MenuItem _configSvcMenuItem;
+        private MenuItem _openConfigFolderMenuItem;
+        private MenuItem _applyConfigFolderMenuItem;
+        private PipeClient _pipeClient;                         // Pipe Client (IPC)
+
+        public AgentServiceControllerContext()
+        {
+            // The handler is registered before Connect so that no message arriving after the
+            // listener thread starts is missed.
+            _pipeClient = new PipeClient();
+            _pipeClient.RegisterIncomingPipeMessageHandler(OnIncomingPipeMessage);
+            _pipeClient.Connect();
+
+            // Initialize Gateway Type Menu Item(s)
+            _gwMenuItem = new MenuItem("Gateways");
+            // The gateway entries are disabled because they only display state; their text and
+            // check marks are set from pipe messages and service state changes.
+            _primaryGWMenuItem = new MenuItem("Primary: ");
+            _primaryGWMenuItem.Enabled = false;
+            _gwMenuItem.MenuItems.Add(_primaryGWMenuItem);
+            _secondaryGWMenuItem = new MenuItem("Secondary: ");
+            _secondaryGWMenuItem.Enabled = false;
+            _gwMenuItem.MenuItems.Add(_secondaryGWMenuItem);
+
+            // Initialize Log Level Menu Item(s)
+            _logSvcMenuItem = new MenuItem("Log", ChangeLogLevel);
+            _logLevel1SvcMenuItem = new MenuItem("Level1", ChangeLogLevel);
+            _logSvcMenuItem.MenuItems.Add(_logLevel1SvcMenuItem);
+            _logLevel2SvcMenuItem = new MenuItem("Level2", ChangeLogLevel);
+            _logSvcMenuItem.MenuItems.Add(_logLevel2SvcMenuItem);
+            _logLevel3SvcMenuItem = new MenuItem("Level3", ChangeLogLevel);
+            _logSvcMenuItem.MenuItems.Add(_logLevel3SvcMenuItem);
+
+            _openLogFolderMenuItem = new MenuItem("Open Log Folder", OnLogFolderMenuItem);
+            _logSvcMenuItem.MenuItems.Add(_openLogFolderMenuItem);
+
+            // Initialize Configure Menu Item(s)
+            _configSvcMenuItem = new MenuItem("Configuration");
+
+            _openConfigFolderMenuItem = new MenuItem("Open Configuration Folder", OnConfigFolderMenuItem);
+            _configSvcMenuItem.MenuItems.Add(_openConfigFolderMenuItem);
+
+            _applyConfigFolderMenuItem = new MenuItem("Apply Configuration", OnApplyConfigMenuItem);
+            _configSvcMenuItem.MenuItems.Add(_applyConfigFolderMenuItem);
+
+            // Add Context Menu
+            _notifyIcon = new NotifyIcon();
+            // The icon is built from the stock application icon at 40x40, so no icon resource is
+            // needed.
+            _notifyIcon.Icon = new Icon(SystemIcons.Application, 40, 40);
+            _notifyIcon.ContextMenu = new ContextMenu(new[] { _gwMenuItem, _logSvcMenuItem, _configSvcMenuItem });
+            _notifyIcon.Text = "MNIS Status Agent";
+            _notifyIcon.Visible = true;
+
+            // The log level menu is checked from the registry before the icon is used, so the
+            // current level shows on first open.
+            GetLogLevel();
+
+            // Initialize TR Gateway Status Agent Service
+            try
+            {
+                // The status is read once here because the WMI watcher only reports later changes,
+                // not the state at startup.
+                ServiceController rtaSvcController = new ServiceController("mtrbgwstatusagent");
+
+                // ServiceController throws InvalidOperationException when the service is not
+                // installed; the tray then starts without a status line.
+                DisplayServiceInfo(rtaSvcController.Status.ToString());
+                rtaSvcController.Close();
+                rtaSvcController = null;
+            }
+            catch (InvalidOperationException )
+            {
+            }
+
+            MonitorService();
+        }
+
+        /// <summary>
+        ///  Monitor  Service State
+        /// </summary>
+        private void MonitorService()
+        {
+            // WMI polls every second for changes to this one service; the within interval sets the
+            // delay before a state change shows.
+            WqlEventQuery wqlEvent = new WqlEventQuery(
+                "__InstanceModificationEvent",
+                new TimeSpan(00, 00, 01),
+                "TargetInstance isa \"Win32_Service\" and TargetInstance.Name like 'mtrbgwstatusagent'");
+
+            ManagementEventWatcher watcher = new ManagementEventWatcher(wqlEvent);
+            watcher.EventArrived += new EventArrivedEventHandler(OnSrvcEvent);
+            // The watcher is not kept in a field, and it raises events on a WMI thread rather than
+            // the UI thread.
+            watcher.Start();
+        }
+
+        private void OnSrvcEvent(object sender, EventArrivedEventArgs e)
+        {
+            string ClassName = e.NewEvent.ClassPath.ClassName;
+            ManagementBaseObject newEvent = (ManagementBaseObject)e.NewEvent["TargetInstance"];
+            string state = (string)newEvent["State"];
+
+            // Only the Running and Stopped states are shown, so the pending states in between
+            // raise no balloon.
+            if (state.Equals("Running") || state.Equals("Stopped"))
+            {
+                DisplayServiceInfo(state);
+            }
+        }
+
+        private void DisplayServiceInfo(string msg)
+        {
+            UpdateNotifyIcon(this, "MNIS Status Agent: ", msg);
+            // NotifyIcon.Text is limited to 63 characters; "MNIS Status Agent: " plus the state
+            // stays under that.
+            _notifyIcon.Text = "MNIS Status Agent: " + msg;
+            DefaultMenutDisplays(msg);
+        }
+
+        private void DefaultMenutDisplays(string msg)
+        {
+            // If the Status Agent service is stopped then set the Gateways menu items to default
+            if (msg == "Stopped")
+            {
+                // When the service stops, the menus are reset, because no pipe message will arrive
+                // to clear stale gateway states.
+                _primaryGWMenuItem.Text = "Primary: ";
+                _secondaryGWMenuItem.Text = "Secondary: ";
+                _primaryGWMenuItem.Checked = false;
+                _secondaryGWMenuItem.Checked = false;
+            }
+        }
+
+        /// <summary>
+        /// 1 = LogLevel 1, 2 = LogLevel 2, 3 = LogLevel 3
+        /// Log files are located in "%ProgramData%\Motorola\GARLEVIK Network Interface Service Status Agent\Logs\"
+        /// </summary>
+        public void ChangeLogLevel(object sender, EventArgs e)
+        {
+            // Get the Log Level Registry key 
+            string KEY_NAME = "HKEY_LOCAL_MACHINE";
+            string SUBKEY = "Software\\Pritatro\\GARLEVIK Network Interface Service Status Agent";
+            string FULL_KEY = KEY_NAME + "\\" + SUBKEY;
+
+            // Set the default value
+            byte LogLevelValue = 1;
+
+            // Based on the selected menu item set the byte value that needs to be stored in the LogLevel registry key
+            MenuItem controlMenu = sender as MenuItem;
+            // The switch goes by the menu caption, so renaming a LogLevel item breaks the match
+            // and writes level 1 instead.
+            switch (controlMenu.Text)
+            {
+                case "Level1":
+                    LogLevelValue = 1;
+                    break;
+                case "Level2":
+                    LogLevelValue = 2;
+                    break;
+                case "Level3":
+                    LogLevelValue = 3;
+                    break;
+            }
+
+            // Set the LogLevel Registry key value
+            try
+            {
+                // Registry.SetValue with a byte value stores REG_DWORD 1 to 3. Writing under HKLM
+                // needs elevation; on failure the menu simply keeps the old check.
+                Registry.SetValue(FULL_KEY, "LoggingLevel", LogLevelValue);
+            }
+            catch (Exception) { }
+
+            // Send a custom command to the Status Agent Service to reload the LogLevel
+            try
+            {
+                ServiceController rtaServiceController = new ServiceController("mtrbgwstatusagent");
+                // Custom service commands must be in the range 128 to 255; 128 is the code the
+                // service handles as "reload log level".
+                rtaServiceController.ExecuteCommand(128);
+                rtaServiceController.Close();
+                rtaServiceController = null;
+            }
+            catch (InvalidOperationException) { }
+
+            // Get the currently set Log Level from the registry key - Used to display the current log level
+            GetLogLevel();
+        }
+
+
+        public void GetLogLevel()
+        {
+            // Get the Log Level Registry key 
+            string KEY_NAME = "HKEY_LOCAL_MACHINE";
+            string SUBKEY = "Software\\Pritatro\\GARLEVIK Network Interface Service Status Agent";
+            string FULL_KEY = KEY_NAME + "\\" + SUBKEY;
+
+            // Get the value for the LogLevel registry key. Default LogLevel is 1
+            try
+            {
+                // Registry.GetValue returns null when the key is missing and the default (1) when
+                // only the value is missing, so both cases check Level1.
+                object X = Registry.GetValue(FULL_KEY, "LoggingLevel", (Byte)1);
+
+                if (X != null)
+                {
+                    Byte logLevel = Convert.ToByte(X);
+
+                    // Based on the currently set LogLevel registry key value update the corresponding menu item.
+                    switch (logLevel)
+                    {
+                        case 1:
+                            _logLevel1SvcMenuItem.Checked = true;
+                            _logLevel2SvcMenuItem.Checked = false;
+                            _logLevel3SvcMenuItem.Checked = false;
+                            break;
+
+                        case 2:
+                            _logLevel1SvcMenuItem.Checked = false;
+                            _logLevel2SvcMenuItem.Checked = true;
+                            _logLevel3SvcMenuItem.Checked = false;
+                            break;
+
+                        case 3:
+                            _logLevel1SvcMenuItem.Checked = false;
+                            _logLevel2SvcMenuItem.Checked = false;
+                            _logLevel3SvcMenuItem.Checked = true;
+                            break;
+
+                        // Values other than 1 to 3 leave the check marks as they were.
+                        default:
+                            break;
+                    }
+                }
+                else
+                {
+                    // Otherwise, if the required key does not exist then default to LogLevel 1
+                    _logLevel1SvcMenuItem.Checked = true;
+                    _logLevel2SvcMenuItem.Checked = false;
+                    _logLevel3SvcMenuItem.Checked = false;
+                }
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+        }
+
+        private void OnLogFolderMenuItem(object sender, EventArgs e)
+        {
+            // Create Base folder to store log info
+            string parentlogfolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            // Paths are built under %ProgramData%; the base folder and then Logs are created, so
+            // Explorer never opens a missing folder.
+            parentlogfolder += "\\Pritatro\\GARLEVIK Network Interface Service Status Agent\\";
+
+            // Create Base folder if it does not exist
+            if (!Directory.Exists(parentlogfolder))
+            {
+                Directory.CreateDirectory(parentlogfolder);
+            }
+
+            // Create Logs folder to store log info
+            string logfolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            logfolder += "\\Pritatro\\GARLEVIK Network Interface Service Status Agent\\Logs\\";
+
+            // Create Logs folder if it does not exist
+            if (!Directory.Exists(logfolder))
+            {
+                Directory.CreateDirectory(logfolder);
+            }
+
+            // Open Logs folder
+            Process.Start(logfolder);
+        }
+
+        private void OnConfigFolderMenuItem(object sender, EventArgs e)
+        {
+            // Create Base folder to store config info
+            string parentcfgfolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            parentcfgfolder += "\\Pritatro\\GARLEVIK Network Interface Service Status Agent\\";
+
+
+            // Create Base folder if it does not exist
+            if (!Directory.Exists(parentcfgfolder))
+            {
+                Directory.CreateDirectory(parentcfgfolder);
+            }
+
+            // Create Config folder to store config info
+            string cfgfolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            cfgfolder += "\\Pritatro\\GARLEVIK Network Interface Service Status Agent\\Config\\";
+
+            // Create Config folder if it does not exist
+            if (!Directory.Exists(cfgfolder))
+            {
+                Directory.CreateDirectory(cfgfolder);
+            }
+
+            // Open Config folder
+            Process.Start(cfgfolder);
+        }
+
+        private void OnApplyConfigMenuItem(object sender, EventArgs e)
+        {
+            try
+            {
+                // The balloon is shown first and the 1 s sleep runs on the UI thread, so the menu
+                // is frozen while the service restarts.
+                DisplayServiceInfo("Restarting service");
+
+                Thread.Sleep(1000);
+
+                ServiceController rtaSvcController = new ServiceController("mtrbgwstatusagent");
+
+                TimeSpan timeout = TimeSpan.FromMilliseconds(500);
+
+                // A stop is only sent from Running or StartPending; stopping an already stopped
+                // service would throw InvalidOperationException.
+                if (rtaSvcController.Status.Equals(ServiceControllerStatus.StartPending) ||
+                    rtaSvcController.Status.Equals(ServiceControllerStatus.Running))
+                {
+                    rtaSvcController.Stop();
+                    // The 500 ms wait can expire before the service stops; TimeoutException is
+                    // caught below and the restart is abandoned silently.
+                    rtaSvcController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                }
+
+
+                Thread.Sleep(1000);
+
+                // Refresh is required because Status is cached from the last query and would still
+                // show the state from before Stop.
+                rtaSvcController.Refresh();
+
+                timeout = TimeSpan.FromMilliseconds(500);
+
+                // StopPending is accepted as well, so Start may be sent while the service is still
+                // stopping and fail with InvalidOperationException.
+                if (rtaSvcController.Status.Equals(ServiceControllerStatus.StopPending) ||
+                    rtaSvcController.Status.Equals(ServiceControllerStatus.Stopped)
+                    )
+                {
+                    rtaSvcController.Start();
+                    rtaSvcController.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                }
+
+                rtaSvcController.Close();
+                rtaSvcController = null;
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            catch (System.ServiceProcess.TimeoutException)
+            {
+            }
+        }
+
+        public void Exit(object sender, EventArgs e)
+        {
+            // Hide tray icon, otherwise it will remain shown until user mouses over it
+            if (_notifyIcon != null)
+            {
+                _notifyIcon.Visible = false;
+                _notifyIcon.Dispose();
+            }
+
+            if (_pipeClient != null)
+            {
+                // The handler is deregistered first, so no message arriving during Disconnect
+                // updates the disposed menus.
+                _pipeClient.DeregisterIncomingPipeMessageHandler(OnIncomingPipeMessage);
+                _pipeClient.Disconnect();
+            }
+
+            Application.Exit();
+        }
+
+        /// <summary>
+        /// callback from PipClient
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="message"></param>
+        private void OnIncomingPipeMessage(object sender, string message)
+        {
+            // Message format is "type,gwType[,state]". Fields 1 and 2 are required for
+            // ActiveGWStatus with a nonzero id and for GatewayStatus, otherwise indexing throws.
+            string[] msgContent = message.Split(',');
+
+            string siteState = null;
+            DGWStatusAgent.GWType id;
+
+            if (Enum.TryParse(msgContent[0], out AgentConstants.PIPE_MESSAGE_TYPE rtaMsgtype))
+            {
+                switch (rtaMsgtype)
+                {
+                    case AgentConstants.PIPE_MESSAGE_TYPE.LogLevelStatus:
+                        // Not used
+                        break;
+                    case AgentConstants.PIPE_MESSAGE_TYPE.ActiveGWStatus:
+
+                        // Enum.Parse accepts either the name or the number of a GWType value and
+                        // throws on anything else.
+                        id = (GWType)System.Enum.Parse(typeof(GWType), msgContent[1]);
+
+                        // Id 0 has no site state field, so a single space is used in the balloon,
+                        // which would not show with empty text.
+                        if (id != 0)
+                        {
+                            siteState = msgContent[2];
+                        }
+                        else
+                        {
+                            siteState = " ";
+                        }
+
+                        // Pipe callbacks run on a thread pool thread, not the UI thread, and
+                        // update the icon and menus from there.
+                        UpdateNotifyIcon(this, "Selected GW:", siteState);
+
+                        switch (id)
+                        {
+                            case GWType.Primary:
+                                _primaryGWMenuItem.Checked = true;
+                                _secondaryGWMenuItem.Checked = false;
+                                break;
+                            case GWType.Secondary:
+                                _secondaryGWMenuItem.Checked = true;
+                                _primaryGWMenuItem.Checked = false;
+                                break;
+                            case GWType.None:
+                                _primaryGWMenuItem.Checked = false;
+                                _secondaryGWMenuItem.Checked = false;
+                                break;
+                            default:
+                                break;
+                        }
+                        break;
+                    case AgentConstants.PIPE_MESSAGE_TYPE.GatewayStatus:
+                        id = (GWType)System.Enum.Parse(typeof(GWType), msgContent[1]);
+                        siteState = msgContent[2];
+
+                        switch (id)
+                        {
+                            case GWType.Primary:
+                                // GatewayStatus only updates the text; which gateway is checked
+                                // comes from ActiveGWStatus.
+                                _primaryGWMenuItem.Text = "Primary: " + siteState;
+                                break;
+                            case GWType.Secondary:
+                                _secondaryGWMenuItem.Text = "Secondary: " + siteState;
+
+                                break;
+                            default:
+                                break;
+                        }
+                        break;
+                    default:
+                        break;
+                }
+            }
+        }
+
+        private void UpdateNotifyIcon(object sender, String title, String message)
+        {
+            // The 5000 ms timeout is only a hint; Windows applies its own notification duration.
+            _notifyIcon.ShowBalloonTip(5000, title, message, ToolTipIcon.Info);
+        }
+
+    }
+}
