@@ -252,7 +252,7 @@ namespace DGWStatusAgent
                         case (OpCode.MNIS_CI_DATA_SET_OPTION_RES):
                             log.DebugFormat("AgentService.Queued_OnReceiveMnisMessage: MnisMessageReceived from Link[{0}] Opcode[{1}] ResponseCode[{2}]"
                                 , link.connectionID, message.OpCode, (message as SetOptionsResponseMessage).ResponseCode);
-                            if ((message as SetOptionsResponseMessage).ResponseCode == SetOptionsResponseMessage.Responsecode.SUCCESS)
+                            if ((message as SetOptionsResponseMessage).ResponseCode == CI_ResponseCode.Success)
                             {
                                 // The info query is sent only after the gateway accepts the
                                 // options. Any other response code deinitializes the link.

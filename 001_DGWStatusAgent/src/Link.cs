@@ -9,24 +9,6 @@ using System.Timers;
 namespace DGWStatusAgent
 {
     /// <summary>
-    /// Incoming message handler
-    /// </summary>
-    /// <param name="message"></param>
-    public delegate void MnisMessageHandler(object sender, MnisMessage message,
-        IPEndPoint remoteEndpoint);
-    /// <summary>
-    /// Reports status change on the link
-    /// </summary>
-    /// <param name="status"></param>
-    public delegate void LinkEventHandler(object sender, LinkStatus status);
-
-    /// <summary>
-    /// obj is the Link that owns the timer and sender is the Timer that fired, so a handler on
-    /// another object can tell which link ticked.
-    /// </summary>
-    public delegate void TimerEventHandler(Object obj, Object sender, ElapsedEventArgs e, TimerID timerID);
-
-    /// <summary>
     /// Link abstraction to encapsulate connection to DGW Channels and 
     /// management of KeepAlives and reconnections
     /// use UDP broadcast to cast discovery messages

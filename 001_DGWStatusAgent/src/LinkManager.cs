@@ -9,18 +9,6 @@ using System.Reflection;
 namespace DGWStatusAgent
 {
     /// <summary>
-    /// Delegate that is used by DGWStatusAgent to register
-    /// incoming message callback to LM.
-    /// </summary>
-    public delegate void MnisMessageReceived(object sender, MnisMessage message,
-       IPEndPoint remoteEndpoint);
-
-    /// <summary>
-    /// Raised with SystemUp or SystemDown whenever a TCP link's status changes.
-    /// </summary>
-    public delegate void SystemStatusUpdate(Object sender, SystemStatus status);
-
-    /// <summary>
     /// Link, connector and timer callbacks are not acted on where they are raised. They are
     /// scheduled on _runner, and the Queued_ methods carry the logic.
     /// </summary>

@@ -18,32 +18,32 @@ namespace DGWStatusAgent
             // the count of valid bytes in data, not data.Length.
             if (length >= 3)
             {
-                AgentConstants.OpCode opCode = (AgentConstants.OpCode)data[2];
+                OpCode opCode = (OpCode)data[2];
                 log.DebugFormat("MnisMessage.GetMnisMessage: Opcode[{0}]", opCode);
                 switch (opCode)
                 {
-                    case AgentConstants.OpCode.MNIS_CI_KEEP_ALIVE_REQ:
+                    case OpCode.MNIS_CI_KEEP_ALIVE_REQ:
                         retval = new KeepAliveRequestMessage();
                         break;
-                    case AgentConstants.OpCode.MNIS_CI_KEEP_ALIVE_RES:
+                    case OpCode.MNIS_CI_KEEP_ALIVE_RES:
                         retval = new KeepAliveResponseMessage();
                         break;
-                    case AgentConstants.OpCode.MNIS_CI_DATA_SET_OPTION_REQ:
+                    case OpCode.MNIS_CI_DATA_SET_OPTION_REQ:
                         retval = new SetOptionsRequestMessage();
                         break;
-                    case AgentConstants.OpCode.MNIS_CI_DATA_SET_OPTION_RES:
+                    case OpCode.MNIS_CI_DATA_SET_OPTION_RES:
                         retval = new SetOptionsResponseMessage();
                         break;
-                    case AgentConstants.OpCode.MNIS_CI_DATA_GW_STATUS_REQ:
+                    case OpCode.MNIS_CI_DATA_GW_STATUS_REQ:
                         retval = new MnisCIDataGwStatusReq();
                         break;
-                    case AgentConstants.OpCode.MNIS_CI_DATA_GW_STATUS_RES:
+                    case OpCode.MNIS_CI_DATA_GW_STATUS_RES:
                         retval = new MnisCIDataGwStatusRes();
                         break;
-                    case AgentConstants.OpCode.MNIS_CI_DATA_GW_INFO_QUERY_REQ:
+                    case OpCode.MNIS_CI_DATA_GW_INFO_QUERY_REQ:
                         retval = new GWInfoQueryRequestMessage();
                         break;
-                    case AgentConstants.OpCode.MNIS_CI_DATA_GW_INFO_QUERY_RES:
+                    case OpCode.MNIS_CI_DATA_GW_INFO_QUERY_RES:
                         retval = new GWInfoQueryResponseMessage();
                         break;
                     default:
@@ -65,13 +65,13 @@ namespace DGWStatusAgent
             {
                 // Discovery packets carry the opcode in their first byte, unlike the other
                 // messages.
-                AgentConstants.OpCode opCode = (AgentConstants.OpCode)data[0];
+                OpCode opCode = (OpCode)data[0];
                 switch (opCode)
                 {
-                    case AgentConstants.OpCode.DATA_GW_DISCOVERY_REQ:
+                    case OpCode.DATA_GW_DISCOVERY_REQ:
                         retval = new MnisDataGwDiscoveryReq();
                         break;
-                    case AgentConstants.OpCode.DATA_GW_DISCOVERY_RES:
+                    case OpCode.DATA_GW_DISCOVERY_RES:
                         retval = new MnisDataGwDiscoveryRes();
                         break;
                     default:

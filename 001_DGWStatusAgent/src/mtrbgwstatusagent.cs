@@ -127,7 +127,7 @@ public class MnisCtrlChnlMessage : MnisMessage
     /// </summary>
     protected bool AllocateSendBuffer()
     {
-        if (_thisClassOpcode == OpCode.MNIS_UNDEFINED)
+        if (_thisClassOpcode == OpCode.Invalid)
             {
                 // error, this class is an instance of a class that should not have been allocated
                 return false;
@@ -591,7 +591,7 @@ public class MnisCtrlChnlMessage : MnisMessage
 
         protected bool AllocateSendBuffer()
         {
-            if (_thisClassOpcode == OpCode.MNIS_UNDEFINED)
+            if (_thisClassOpcode == OpCode.Invalid)
             {
                 // error, this class is an instance of a class that should not have been allocated
                 return false;

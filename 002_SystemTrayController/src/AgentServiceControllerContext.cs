@@ -408,7 +408,7 @@ namespace SystemTrayController
         private void OnIncomingPipeMessage(object sender, string message)
         {
             // Message format is "type,gwType[,state]". Fields 1 and 2 are required for
-            // ActiveGWStatus with a nonzero id and for GatewayStatus, otherwise indexing throws.
+            // ACTIVE_GW with a nonzero id and for GW_STATUS, otherwise indexing throws.
             string[] msgContent = message.Split(',');
 
             string siteState = null;
@@ -418,10 +418,10 @@ namespace SystemTrayController
             {
                 switch (rtaMsgtype)
                 {
-                    case AgentConstants.PIPE_MESSAGE_TYPE.LogLevelStatus:
+                    case AgentConstants.PIPE_MESSAGE_TYPE.PING:
                         // Not used
                         break;
-                    case AgentConstants.PIPE_MESSAGE_TYPE.ActiveGWStatus:
+                    case AgentConstants.PIPE_MESSAGE_TYPE.ACTIVE_GW:
 
                         // Enum.Parse accepts either the name or the number of a GWType value and
                         // throws on anything else.
@@ -444,15 +444,15 @@ namespace SystemTrayController
 
                         switch (id)
                         {
-                            case GWType.Primary:
+                            case GWType.PrimaryGW:
                                 _primaryGWMenuItem.Checked = true;
                                 _secondaryGWMenuItem.Checked = false;
                                 break;
-                            case GWType.Secondary:
+                            case GWType.SecondaryGW:
                                 _secondaryGWMenuItem.Checked = true;
                                 _primaryGWMenuItem.Checked = false;
                                 break;
-                            case GWType.None:
+                            case GWType.Invalid:
                                 _primaryGWMenuItem.Checked = false;
                                 _secondaryGWMenuItem.Checked = false;
                                 break;
@@ -460,18 +460,18 @@ namespace SystemTrayController
                                 break;
                         }
                         break;
-                    case AgentConstants.PIPE_MESSAGE_TYPE.GatewayStatus:
+                    case AgentConstants.PIPE_MESSAGE_TYPE.GW_STATUS:
                         id = (GWType)System.Enum.Parse(typeof(GWType), msgContent[1]);
                         siteState = msgContent[2];
 
                         switch (id)
                         {
-                            case GWType.Primary:
-                                // GatewayStatus only updates the text; which gateway is checked
-                                // comes from ActiveGWStatus.
+                            case GWType.PrimaryGW:
+                                // GW_STATUS only updates the text; which gateway is checked
+                                // comes from ACTIVE_GW.
                                 _primaryGWMenuItem.Text = "Primary: " + siteState;
                                 break;
-                            case GWType.Secondary:
+                            case GWType.SecondaryGW:
                                 _secondaryGWMenuItem.Text = "Secondary: " + siteState;
 
                                 break;
