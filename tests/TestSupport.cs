@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using log4net;
 using log4net.Appender;
@@ -91,6 +93,17 @@ namespace DGWStatusAgent.Tests
             return true;
         }
 
+        public static LinkManager LinkManagerOf(AgentService agent)
+        {
+            return (LinkManager)typeof(AgentService).GetField("_linkManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(agent);
+        }
+
+        public static int FreeUdpPort()
+        {
+            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        }
+
         public static Gateway StartGateway(string address, GWType type, byte network, GWOperationStatusType status, int discoveryPort = 0)
         {
             var gateway = new Gateway(IPAddress.Parse(address), 0, discoveryPort, type, 7, network, status);
@@ -100,25 +113,26 @@ namespace DGWStatusAgent.Tests
     }
 
     /// <summary>
-    /// Writes midarix.xml for one test (timers of one second), and puts back what was there.
+    /// Writes midarix.xml for one test (for gateways: timers of one second), and puts back what was
+    /// there.
     /// </summary>
     internal sealed class AgentConfig : IDisposable
     {
         private readonly string _saved;
 
         public AgentConfig(params Gateway[] gateways)
-            : this(string.Concat(gateways.Select(g => string.Format("<remote_gateway ip=\"{0}\" port=\"{1}\"/>", g.Address, g.CiPort))))
+            : this("<keepalive_timer value=\"1\"/><reconnect_timer value=\"1\"/><broadcast_timer value=\"1\"/>"
+                + "<service_monitor_timer value=\"1\"/><gateway_list>"
+                + string.Concat(gateways.Select(g => string.Format("<remote_gateway ip=\"{0}\" port=\"{1}\"/>", g.Address, g.CiPort)))
+                + "</gateway_list>")
         {
         }
 
-        public AgentConfig(string gatewayList, string extra = "")
+        public AgentConfig(string elements)
         {
             _saved = File.Exists(TestHost.ConfigFile) ? File.ReadAllText(TestHost.ConfigFile) : null;
             Directory.CreateDirectory(Path.GetDirectoryName(TestHost.ConfigFile));
-            File.WriteAllText(TestHost.ConfigFile,
-                "<status_agent_config><keepalive_timer value=\"1\"/><reconnect_timer value=\"1\"/>"
-                + "<broadcast_timer value=\"1\"/><service_monitor_timer value=\"1\"/>" + extra
-                + "<gateway_list>" + gatewayList + "</gateway_list></status_agent_config>");
+            File.WriteAllText(TestHost.ConfigFile, "<status_agent_config>" + elements + "</status_agent_config>");
             // The agent's configuration is a singleton whose gateway list each load adds to.
             CfgMgr.Instance.RemoteIpPortList.Clear();
         }

@@ -46,6 +46,8 @@ namespace GatewayStandIn
         public void Start()
         {
             _listener = new TcpListener(_address, CiPort);
+            // A restarted gateway takes its port again while the old connections linger.
+            _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _listener.Start();
             CiPort = ((IPEndPoint)_listener.LocalEndpoint).Port;
             new Thread(AcceptLoop) { IsBackground = true }.Start();
