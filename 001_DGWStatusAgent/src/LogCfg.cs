@@ -31,7 +31,7 @@ namespace DGWStatusAgent
                 // The first attribute of the file element holds only a file name, and the shared
                 // application data folder is put in front of it, so the config must keep that
                 // attribute first.
-                fileNode.Attributes[0].Value = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\Motorola\MOTOTRBO Network Interface Service Status Agent\Logs\" + fileNode.Attributes[0].Value;
+                fileNode.Attributes[0].Value = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + AgentConstants.DEFAULT_LOG_OUTPUT_DIRECTORY + fileNode.Attributes[0].Value;
                 log4net.Config.XmlConfigurator.Configure(m_configXml.DocumentElement);
 
                 // append to the existing log file on later reconfiguration

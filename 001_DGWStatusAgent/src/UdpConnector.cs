@@ -163,9 +163,9 @@ namespace DGWStatusAgent
                 
                 if(udpState.Client != null)
                 {
-                    // EndReceive replaces udpState.EndPoint with the sender's endpoint through the
-                    // ref argument.
-                    byte[] data = udpState.Client.EndReceive(result, ref udpState.EndPoint);
+                    // EndReceive fills endPoint with the sender's endpoint through the ref
+                    // argument, so each datagram is reported with its own sender.
+                    byte[] data = udpState.Client.EndReceive(result, ref endPoint);
                     if (data != null && MessageReceived != null)
                     {
                         MessageReceived(data, endPoint);
@@ -226,7 +226,7 @@ namespace DGWStatusAgent
         {
             public UdpClient Client;
             /// <summary>
-            /// A field rather than a property, because EndReceive needs it passed by ref.
+            /// The local endpoint the receive is posted on; each sender comes from EndReceive.
             /// </summary>
             public IPEndPoint EndPoint;
         }

@@ -32,7 +32,6 @@ namespace SystemTrayController
             // listener thread starts is missed.
             _pipeClient = new PipeClient();
             _pipeClient.RegisterIncomingPipeMessageHandler(OnIncomingPipeMessage);
-            _pipeClient.Connect();
 
             // Initialize Gateway Type Menu Item(s)
             _gwMenuItem = new MenuItem("Gateways");
@@ -71,7 +70,7 @@ namespace SystemTrayController
             // The icon is built from the stock application icon at 40x40, so no icon resource is
             // needed.
             _notifyIcon.Icon = new Icon(SystemIcons.Application, 40, 40);
-            _notifyIcon.ContextMenu = new ContextMenu(new[] { _gwMenuItem, _logSvcMenuItem, _configSvcMenuItem });
+            _notifyIcon.ContextMenu = new ContextMenu(new[] { _gwMenuItem, _logSvcMenuItem, _configSvcMenuItem, new MenuItem("Exit", Exit) });
             _notifyIcon.Text = "MNIS Status Agent";
             _notifyIcon.Visible = true;
 
@@ -84,7 +83,7 @@ namespace SystemTrayController
             {
                 // The status is read once here because the WMI watcher only reports later changes,
                 // not the state at startup.
-                ServiceController rtaSvcController = new ServiceController("mtrbgwstatusagent");
+                ServiceController rtaSvcController = new ServiceController(AgentConstants.AGENTSERVICENAME);
 
                 // ServiceController throws InvalidOperationException when the service is not
                 // installed; the tray then starts without a status line.
@@ -97,6 +96,10 @@ namespace SystemTrayController
             }
 
             MonitorService();
+
+            // Connected last: a running agent sends its current state at once, and it updates the
+            // menus and icon built above.
+            _pipeClient.Connect();
         }
 
         /// <summary>
@@ -109,7 +112,7 @@ namespace SystemTrayController
             WqlEventQuery wqlEvent = new WqlEventQuery(
                 "__InstanceModificationEvent",
                 new TimeSpan(00, 00, 01),
-                "TargetInstance isa \"Win32_Service\" and TargetInstance.Name like 'mtrbgwstatusagent'");
+                "TargetInstance isa \"Win32_Service\" and TargetInstance.Name like '" + AgentConstants.AGENTSERVICENAME + "'");
 
             ManagementEventWatcher watcher = new ManagementEventWatcher(wqlEvent);
             watcher.EventArrived += new EventArrivedEventHandler(OnSrvcEvent);
@@ -198,7 +201,7 @@ namespace SystemTrayController
             // Send a custom command to the Status Agent Service to reload the LogLevel
             try
             {
-                ServiceController rtaServiceController = new ServiceController("mtrbgwstatusagent");
+                ServiceController rtaServiceController = new ServiceController(AgentConstants.AGENTSERVICENAME);
                 // Custom service commands must be in the range 128 to 255; 128 is the code the
                 // service handles as "reload log level".
                 rtaServiceController.ExecuteCommand(128);
@@ -276,7 +279,7 @@ namespace SystemTrayController
             string parentlogfolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             // Paths are built under %ProgramData%; the base folder and then Logs are created, so
             // Explorer never opens a missing folder.
-            parentlogfolder += "\\Pritatro\\GARLEVIK Network Interface Service Status Agent\\";
+            parentlogfolder += AgentConstants.DEFAULT_SERVICE_DIRECTORY;
 
             // Create Base folder if it does not exist
             if (!Directory.Exists(parentlogfolder))
@@ -286,7 +289,7 @@ namespace SystemTrayController
 
             // Create Logs folder to store log info
             string logfolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            logfolder += "\\Pritatro\\GARLEVIK Network Interface Service Status Agent\\Logs\\";
+            logfolder += AgentConstants.DEFAULT_LOG_OUTPUT_DIRECTORY;
 
             // Create Logs folder if it does not exist
             if (!Directory.Exists(logfolder))
@@ -302,7 +305,7 @@ namespace SystemTrayController
         {
             // Create Base folder to store config info
             string parentcfgfolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            parentcfgfolder += "\\Pritatro\\GARLEVIK Network Interface Service Status Agent\\";
+            parentcfgfolder += AgentConstants.DEFAULT_SERVICE_DIRECTORY;
 
 
             // Create Base folder if it does not exist
@@ -313,7 +316,7 @@ namespace SystemTrayController
 
             // Create Config folder to store config info
             string cfgfolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            cfgfolder += "\\Pritatro\\GARLEVIK Network Interface Service Status Agent\\Config\\";
+            cfgfolder += AgentConstants.DEFAULT_CONFIG_DIRECTORY;
 
             // Create Config folder if it does not exist
             if (!Directory.Exists(cfgfolder))
@@ -335,7 +338,7 @@ namespace SystemTrayController
 
                 Thread.Sleep(1000);
 
-                ServiceController rtaSvcController = new ServiceController("mtrbgwstatusagent");
+                ServiceController rtaSvcController = new ServiceController(AgentConstants.AGENTSERVICENAME);
 
                 TimeSpan timeout = TimeSpan.FromMilliseconds(500);
 

@@ -65,7 +65,7 @@ namespace SystemTrayController
 
         private void ConnectToPipe()
         {
-            _pipeClient = new NamedPipeClientStream(".", "mtrbgwstatusagentpipe", PipeDirection.In, PipeOptions.Asynchronous);
+            _pipeClient = new NamedPipeClientStream(".", AgentConstants.NAMEDPIPE, PipeDirection.In, PipeOptions.Asynchronous);
             // Connect blocks with no timeout until the service opens the pipe server, so it is run
             // on the thread pool.
             _pipeClient.Connect();
@@ -86,17 +86,19 @@ namespace SystemTrayController
             }
             catch (ObjectDisposedException)
             {
-                // If the read fails to start, the client reconnects but posts no new read, so
-                // listening stops there.
+                // If the read fails to start, the client reconnects and reads again.
                 ConnectToPipe();
+                ReadFromPipe();
             }
             catch (InvalidOperationException)
             {
                 ConnectToPipe();
+                ReadFromPipe();
             }
             catch (IOException)
             {
                 ConnectToPipe();
+                ReadFromPipe();
             }
         }
 
@@ -115,8 +117,7 @@ namespace SystemTrayController
                 }
                 catch (IOException)
                 {
-                    ConnectToPipe();
-                    return;
+                    // bytes stays 0: the reconnect path below reconnects and reads again.
                 }
             }
 
@@ -129,7 +130,8 @@ namespace SystemTrayController
                 // Check if all expected bytes have been received                      
                 byte[] msgBuff = CheckBuffer();
 
-                if (msgBuff != null)
+                // One read can hold several messages; each whole one is handed on.
+                while (msgBuff != null)
                 {
                     // The frame is one length byte then UTF-8 text, e.g. [5,'h','e','l','l','o'];
                     // a message is at most 255 bytes.
@@ -137,6 +139,7 @@ namespace SystemTrayController
 
                     // Fire off event handlers
                     PipeMessageHandler?.Invoke(this, msg);
+                    msgBuff = CheckBuffer();
                 }
             }
             else
