@@ -12,8 +12,6 @@ namespace DGWStatusAgent.Tests
     /// </summary>
     public class ServiceTests
     {
-        private static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
-
         [Fact]
         public void Job1_StartsAsServiceAndShutsDownOnStop()
         {
@@ -23,13 +21,10 @@ namespace DGWStatusAgent.Tests
                 using (new AgentConfig(gateway))
                 using (var agent = new InstalledAgent())
                 {
-                    var service = new ServiceController(AgentConstants.AGENTSERVICENAME);
-                    service.Start();
-                    service.WaitForStatus(ServiceControllerStatus.Running, Patience);
+                    ServiceController service = agent.Start();
                     Assert.True(TestHost.WaitUntil(() => TestHost.RoutesAre(TestHost.RoutesThrough("127.0.0.1", 12))));
 
-                    service.Stop();
-                    service.WaitForStatus(ServiceControllerStatus.Stopped, Patience);
+                    agent.Stop(service);
                     Assert.True(agent.Process.WaitForExit(10000));
                     Assert.Contains("Shutting down", TestHost.ReadLog());
                     // Shutdown deletes the active gateway's routes.
@@ -52,9 +47,7 @@ namespace DGWStatusAgent.Tests
                 using (new LogLevelSetting(null))
                 using (var agent = new InstalledAgent())
                 {
-                    var service = new ServiceController(AgentConstants.AGENTSERVICENAME);
-                    service.Start();
-                    service.WaitForStatus(ServiceControllerStatus.Running, Patience);
+                    ServiceController service = agent.Start();
                     Assert.True(TestHost.WaitUntil(() => TestHost.ReadLog().Contains("Log level set to 1")));
                     Thread.Sleep(2000);
                     Assert.DoesNotContain("Sending KeepAlive", TestHost.ReadLog());
@@ -64,9 +57,7 @@ namespace DGWStatusAgent.Tests
                     Assert.True(TestHost.WaitUntil(() => TestHost.ReadLog().Contains("Log level set to 3")));
                     // Debug lines, such as each keep-alive sent, now reach the log.
                     Assert.True(TestHost.WaitUntil(() => TestHost.ReadLog().Contains("Sending KeepAlive")));
-
-                    service.Stop();
-                    service.WaitForStatus(ServiceControllerStatus.Stopped, Patience);
+                    agent.Stop(service);
                 }
             }
             finally

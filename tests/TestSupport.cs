@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.ServiceProcess;
 using System.Threading;
 using log4net;
 using log4net.Appender;
@@ -187,6 +188,7 @@ namespace DGWStatusAgent.Tests
     /// </summary>
     internal sealed class InstalledAgent : IDisposable
     {
+        public static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
         private readonly string _pidFile = Path.Combine(TestHost.ServiceFolder, "agent.pid");
 
         public InstalledAgent()
@@ -197,6 +199,20 @@ namespace DGWStatusAgent.Tests
                 _pidFile, Path.Combine(TestHost.BinFolder, "libIphlpapi.so"), Path.Combine(TestHost.BinFolder, "DGWStatusAgent.exe")));
             // The test host's own log file is closed, so only the agent writes the shared log.
             LogManager.Shutdown();
+        }
+
+        public ServiceController Start()
+        {
+            var service = new ServiceController(AgentConstants.AGENTSERVICENAME);
+            service.Start();
+            service.WaitForStatus(ServiceControllerStatus.Running, Patience);
+            return service;
+        }
+
+        public void Stop(ServiceController service)
+        {
+            service.Stop();
+            service.WaitForStatus(ServiceControllerStatus.Stopped, Patience);
         }
 
         public Process Process

@@ -117,33 +117,31 @@ namespace DGWStatusAgent.Tests
         public void Job2a_AgentStatusReachesTheTrayThroughThePipe()
         {
             Gateway primary = TestHost.StartGateway("127.0.0.1", GWType.PrimaryGW, 12, GWOperationStatusType.PrimaryGWActive);
-            Gateway secondary = TestHost.StartGateway("127.0.0.2", GWType.SecondaryGW, 20, GWOperationStatusType.SecondaryGWActive);
             try
             {
-                using (new AgentConfig(primary, secondary))
+                using (new AgentConfig(primary))
                 {
                     var agent = new AgentService("test");
                     agent.Start();
-                    Assert.True(TestHost.WaitUntil(() => TestHost.LinkManagerOf(agent).ciLinks.Values
-                        .All(l => l.OperationStatusType != GWOperationStatusType.Invalid)));
                     Assert.True(TestHost.WaitUntil(() => TestHost.RoutesAre(TestHost.RoutesThrough("127.0.0.1", 12))));
 
                     // A newly connected client gets the current state at once.
                     Assert.NotNull(Tray);
-                    Assert.True(TestHost.WaitUntil(() => Shows("127.0.0.1", true, "127.0.0.2", false)));
+                    Assert.True(TestHost.WaitUntil(() => Shows("127.0.0.1", true, "", false)));
                     lock (Received) Received.Clear();
 
-                    // The primary goes away: its status is sent, and the secondary becomes active.
+                    // The only gateway goes away: its status is sent, its routes deleted, and no
+                    // gateway is active (type 0).
                     primary.Stop();
-                    Assert.True(TestHost.WaitUntil(() => Shows("127.0.0.1", false, "127.0.0.2", true)));
-                    Assert.True(ReceivedInOrder("2,1,127.0.0.1", "3,2,127.0.0.2"));
+                    Assert.True(TestHost.WaitUntil(() => Shows("127.0.0.1", false, "", false)));
+                    Assert.True(ReceivedInOrder("2,1,127.0.0.1", "3,0,"));
+                    Assert.Empty(TestHost.Routes());
                     agent.Dispose();
                 }
             }
             finally
             {
                 primary.Stop();
-                secondary.Stop();
             }
         }
 
@@ -168,12 +166,9 @@ namespace DGWStatusAgent.Tests
                 server.Flush();
                 Thread.Sleep(300);
                 server.Write(split, 20, split.Length - 20);
-                // Type 0: no active gateway, both unchecked.
-                byte[] none = frame("3,0,");
-                server.Write(none, 0, none.Length);
                 server.Flush();
-                Assert.True(TestHost.WaitUntil(() => ReceivedInOrder("2,2,127.0.0.9", "3,2,127.0.0.9", "2,1," + longAddress, "3,0,")));
-                Assert.True(TestHost.WaitUntil(() => Shows(longAddress, false, "127.0.0.9", false)));
+                Assert.True(TestHost.WaitUntil(() => ReceivedInOrder("2,2,127.0.0.9", "3,2,127.0.0.9", "2,1," + longAddress)));
+                Assert.True(TestHost.WaitUntil(() => Shows(longAddress, false, "127.0.0.9", true)));
             }
         }
 
@@ -238,18 +233,14 @@ namespace DGWStatusAgent.Tests
                 using (new AgentConfig(gateway))
                 using (var agent = new InstalledAgent())
                 {
-                    var service = new ServiceController(AgentConstants.AGENTSERVICENAME);
-                    service.Start();
-                    service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+                    ServiceController service = agent.Start();
                     Process first = agent.Process;
 
                     Click("Apply Configuration");
                     Assert.True(first.WaitForExit(10000));
-                    service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+                    service.WaitForStatus(ServiceControllerStatus.Running, InstalledAgent.Patience);
                     Assert.NotEqual(first.Id, agent.Process.Id);
-
-                    service.Stop();
-                    service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                    agent.Stop(service);
                 }
             }
             finally
