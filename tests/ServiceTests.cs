@@ -38,6 +38,14 @@ namespace DGWStatusAgent.Tests
         }
 
         [Fact]
+        public void Job8_LogGoesToTheLogsFolder()
+        {
+            // LogCfg loads the embedded DGWStatusAgent.log.config and puts its file in the logs folder.
+            string folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + AgentConstants.DEFAULT_LOG_OUTPUT_DIRECTORY;
+            Assert.Equal(folder.Replace('\\', '/') + "DGWStatusAgent.log", TestHost.LogFile);
+        }
+
+        [Fact]
         public void Job7_LogLevelCommandAppliesTheRegistryLevel()
         {
             Gateway gateway = TestHost.StartGateway("127.0.0.1", GWType.PrimaryGW, 12, GWOperationStatusType.PrimaryGWActive);

@@ -121,12 +121,14 @@ namespace DGWStatusAgent.Tests
             {
                 using (new AgentConfig(primary))
                 {
-                    var agent = new AgentService("test");
-                    agent.Start();
+                    var run = new Thread(() => ServiceBase.Run(new ServiceBase[] { new DGWStatusAgent() }));
+                    run.Start();
                     Assert.True(TestHost.WaitUntil(() => TestHost.RoutesAre(TestHost.RoutesThrough("127.0.0.1", 12))));
 
-                    // A newly connected client gets the current state at once.
+                    // The tray shows the service's state at start, and as a newly connected
+                    // client it gets the agent's current state at once.
                     Assert.NotNull(Tray);
+                    Assert.Equal("MNIS Status Agent: Running", Field<NotifyIcon>("_notifyIcon").Text);
                     Assert.True(TestHost.WaitUntil(() => Shows("127.0.0.1", true, "", false)));
                     lock (Received) Received.Clear();
 
@@ -136,7 +138,10 @@ namespace DGWStatusAgent.Tests
                     Assert.True(TestHost.WaitUntil(() => Shows("127.0.0.1", false, "", false)));
                     Assert.True(ReceivedInOrder("2,1,127.0.0.1", "3,0,"));
                     Assert.Empty(TestHost.Routes());
-                    agent.Dispose();
+
+                    new ServiceController(AgentConstants.AGENTSERVICENAME).Stop();
+                    Assert.True(run.Join(10000));
+                    Assert.True(TestHost.WaitUntil(() => Field<NotifyIcon>("_notifyIcon").Text == "MNIS Status Agent: Stopped"));
                 }
             }
             finally
@@ -159,7 +164,7 @@ namespace DGWStatusAgent.Tests
                 byte[] two = frame("2,2,127.0.0.9").Concat(frame("3,2,127.0.0.9")).ToArray();
                 server.Write(two, 0, two.Length);
                 server.Flush();
-                Assert.True(TestHost.WaitUntil(() => Shows("127.0.0.1", false, "127.0.0.9", true)));
+                Assert.True(TestHost.WaitUntil(() => Shows("", false, "127.0.0.9", true)));
                 // A frame longer than one read, sent in two parts.
                 byte[] split = frame("2,1," + longAddress);
                 server.Write(split, 0, 20);
@@ -177,10 +182,15 @@ namespace DGWStatusAgent.Tests
         {
             Assert.NotNull(Tray);
             var service = new RecordingService();
-            Assert.True(TestHost.WaitUntil(() => Field<NotifyIcon>("_notifyIcon").Text == "MNIS Status Agent: Running"));
-            Assert.False(Item("_primaryGWMenuItem").Text == "Primary: ");
-
-            service.Stop();
+            try
+            {
+                Assert.True(TestHost.WaitUntil(() => Field<NotifyIcon>("_notifyIcon").Text == "MNIS Status Agent: Running"));
+                Assert.False(Item("_secondaryGWMenuItem").Text == "Secondary: ");
+            }
+            finally
+            {
+                service.Stop();
+            }
             Assert.True(TestHost.WaitUntil(() => Field<NotifyIcon>("_notifyIcon").Text == "MNIS Status Agent: Stopped"));
             Assert.True(Shows("", false, "", false));
         }
