@@ -78,10 +78,13 @@ namespace DGWStatusAgent.Tests
                 && Item("_secondaryGWMenuItem").Text == "Secondary: " + secondary && Item("_secondaryGWMenuItem").Checked == secondaryChecked;
         }
 
+        /// <summary>
+        /// The messages received, pings ("1") aside, are these.
+        /// </summary>
         private static bool ReceivedInOrder(params string[] messages)
         {
             lock (Received)
-                return Received.SequenceEqual(messages);
+                return Received.Where(m => m != "1").SequenceEqual(messages);
         }
 
         /// <summary>
@@ -138,6 +141,8 @@ namespace DGWStatusAgent.Tests
                     Assert.True(TestHost.WaitUntil(() => Shows("127.0.0.1", false, "", false)));
                     Assert.True(ReceivedInOrder("2,1,127.0.0.1", "3,0,"));
                     Assert.Empty(TestHost.Routes());
+                    // The agent pings every service_monitor_timer (1 s here).
+                    Assert.True(TestHost.WaitUntil(() => { lock (Received) return Received.Contains("1"); }, 3000));
 
                     new ServiceController(AgentConstants.AGENTSERVICENAME).Stop();
                     Assert.True(run.Join(10000));
