@@ -9,7 +9,7 @@ namespace DGWStatusAgent.Tests
     public class TaskRunnerTests
     {
         [Fact]
-        public void RunsScheduledWorkSeriallyInOrderAndReportsFaults()
+        public async Task RunsScheduledWorkSeriallyInOrderAndReportsFaults()
         {
             Exception reported = null;
             var runner = new TaskRunner("test", ex => reported = ex);
@@ -28,7 +28,7 @@ namespace DGWStatusAgent.Tests
                     Interlocked.Decrement(ref running);
                 }));
             }
-            Task.WaitAll(tasks.ToArray());
+            await Task.WhenAll(tasks);
             Assert.Equal(0, overlap);
             Assert.Equal(50, order.Count);
             for (int i = 0; i < 50; i++) Assert.Equal(i, order[i]);
@@ -36,7 +36,7 @@ namespace DGWStatusAgent.Tests
 
             var boom = new InvalidOperationException("boom");
             var faulted = runner.Schedule(() => { throw boom; });
-            Assert.Throws<AggregateException>(() => faulted.Wait());
+            Assert.Same(boom, await Assert.ThrowsAsync<InvalidOperationException>(() => faulted));
             SpinWait.SpinUntil(() => reported != null, 2000);
             Assert.Same(boom, reported);
         }
