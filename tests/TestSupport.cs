@@ -50,6 +50,7 @@ namespace DGWStatusAgent.Tests
         static TestHost()
         {
             Directory.CreateDirectory(ServiceFolder);
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => Directory.Delete(Folder, true);
             Environment.SetEnvironmentVariable("SCM_STANDIN_DIR", ServiceFolder);
             Environment.SetEnvironmentVariable("ROUTE_TABLE_FILE", RouteFile);
             LogCfg.setloglevel(3);
