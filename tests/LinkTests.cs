@@ -12,8 +12,7 @@ namespace DGWStatusAgent.Tests
     {
         private static int Count(Gateway gateway, OpCode request)
         {
-            lock (gateway.Answered)
-                return gateway.Answered.Count(o => o == request);
+            return gateway.Answered.Count(o => o == request);
         }
 
         [Fact]

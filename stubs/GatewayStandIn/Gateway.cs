@@ -16,6 +16,7 @@ namespace GatewayStandIn
         private readonly IPAddress _address;
         private readonly int _discoveryPort;
         private readonly List<TcpClient> _clients = new List<TcpClient>();
+        private readonly List<OpCode> _answered = new List<OpCode>();
         private TcpListener _listener;
         private UdpClient _discovery;
         private volatile bool _stopped;
@@ -33,15 +34,24 @@ namespace GatewayStandIn
 
         public IPAddress Address { get { return _address; } }
         public int CiPort { get; private set; }
-        public GWType Type { get; set; }
-        public ushort Site { get; set; }
-        public byte Network { get; set; }
-        public GWOperationStatusType Status { get; set; }
+        public GWType Type { get; private set; }
+        public ushort Site { get; private set; }
+        public byte Network { get; private set; }
+        public GWOperationStatusType Status { get; private set; }
 
         /// <summary>
-        /// Every request answered, by opcode, in arrival order.
+        /// A copy of every request answered so far, by opcode, in arrival order.
         /// </summary>
-        public List<OpCode> Answered { get; } = new List<OpCode>();
+        public OpCode[] Answered
+        {
+            get
+            {
+                lock (_answered)
+                {
+                    return _answered.ToArray();
+                }
+            }
+        }
 
         public void Start()
         {
@@ -213,9 +223,9 @@ namespace GatewayStandIn
 
         private void Report(OpCode request)
         {
-            lock (Answered)
+            lock (_answered)
             {
-                Answered.Add(request);
+                _answered.Add(request);
             }
             Console.WriteLine("{0} {1}:{2} answered {3}", DateTime.Now.ToString("HH:mm:ss.fff"), _address, CiPort, request);
         }
