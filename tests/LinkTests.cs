@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using GatewayStandIn;
 using Xunit;
 
@@ -55,6 +57,29 @@ namespace DGWStatusAgent.Tests
             {
                 gateway.Stop();
             }
+        }
+
+        [Fact]
+        public void WriteToAResetPeerReportsTheLinkDown()
+        {
+            var statuses = new List<LinkStatus>();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var connector = new TcpConnector(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, IPAddress.Loopback, 0);
+            connector.RegisterLinkStatusHandler(status => { lock (statuses) statuses.Add(status); });
+            connector.Connect();
+            using (Socket peer = listener.AcceptSocket())
+            {
+                Assert.True(TestHost.WaitUntil(() => statuses.Contains(LinkStatus.Connected)));
+                peer.LingerState = new LingerOption(true, 0);
+                peer.Close();
+            }
+            // The write starts, and fails when it completes on a pool thread: the link is reported
+            // down by the read that sees the reset and by the write.
+            connector.WriteData(new byte[] { 0, 1, 0x8B });
+            Assert.True(TestHost.WaitUntil(() => { lock (statuses) return statuses.Count(s => s != LinkStatus.Connected) == 2; }, 5000));
+            connector.Disconnect();
+            listener.Stop();
         }
     }
 }

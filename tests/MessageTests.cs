@@ -1,3 +1,7 @@
+using System.IO;
+using System.IO.Pipes;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DGWStatusAgent.Tests
@@ -22,6 +26,27 @@ namespace DGWStatusAgent.Tests
             Assert.Null(MnisMessageFactory.GetMnisMessage(wire, (ushort)(wire.Length - 1)));
             wire[2] = 0x42;
             Assert.Null(MnisMessageFactory.GetMnisMessage(wire, (ushort)wire.Length));
+        }
+
+        [Fact]
+        public void StreamStringReadsAFrameThatArrivesInParts()
+        {
+            var frames = new MemoryStream();
+            new StreamString(frames).WriteString("127.0.0.1");
+            new StreamString(frames).WriteString("next");
+            byte[] bytes = frames.ToArray();
+            using (var server = new AnonymousPipeServerStream(PipeDirection.Out))
+            using (var client = new AnonymousPipeClientStream(PipeDirection.In, server.ClientSafePipeHandle))
+            {
+                var reader = new StreamString(client);
+                Task<string> first = Task.Run(() => reader.ReadString());
+                server.Write(bytes, 0, 6);
+                server.Flush();
+                Thread.Sleep(300);
+                server.Write(bytes, 6, bytes.Length - 6);
+                Assert.Equal("127.0.0.1", first.Result);
+                Assert.Equal("next", reader.ReadString());
+            }
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace DGWStatusAgent.Tests
@@ -27,6 +28,30 @@ namespace DGWStatusAgent.Tests
             }
             connector.StopServer();
             connector.Dispose();
+        }
+
+        [Fact]
+        public void RestartReportsNoLossAndStopFreesThePort()
+        {
+            int port = TestHost.FreeUdpPort();
+            var statuses = new List<LinkStatus>();
+            var connector = new UdpConnector(IPAddress.Loopback, 9, IPAddress.Loopback, port);
+            connector.RegisterLinkStatusHandler(status => { lock (statuses) statuses.Add(status); });
+            connector.StartServer();
+            // The receive pending on the replaced client fails, and is no loss of the link.
+            connector.StartServer();
+            Thread.Sleep(500);
+            Assert.Equal(new[] { LinkStatus.Connected, LinkStatus.Connected }, statuses.ToArray());
+
+            // A stopped server lets the port be bound again (a restarted discovery link binds it),
+            // and stopping it again does nothing.
+            connector.StopServer();
+            connector.StopServer();
+            using (new UdpClient(new IPEndPoint(IPAddress.Loopback, port)))
+            {
+            }
+            Thread.Sleep(500);
+            Assert.Equal(new[] { LinkStatus.Connected, LinkStatus.Connected, LinkStatus.Disconnected }, statuses.ToArray());
         }
     }
 }

@@ -42,7 +42,7 @@ namespace DGWStatusAgent
         public const string GWSRVCNAME = "mtrbgwsvc";
         public const string AGENTSERVICENAME = "midarix";
         public const string AGENTDISPLAYNAME = "MNIS Status Agent"; 
-        public const string DEFAULT_INSTALL_DIRECTORY = @"\Motorola\GARLEVIK Network Interface Service Status Agent\Logs\";
+        public const string DEFAULT_INSTALL_DIRECTORY = @"\Motorola\GARLEVIK Network Interface Service Status Agent\";
         public const string DEFAULT_LOG_OUTPUT_DIRECTORY = @"\Motorola\GARLEVIK Network Interface Service Status Agent\Logs\";
         public const string DEFAULT_CONFIG_DIRECTORY = @"\Motorola\GARLEVIK Network Interface Service Status Agent\Config\";
         public const string DEFAULT_SERVICE_DIRECTORY = @"\Motorola\GARLEVIK Network Interface Service Status Agent\";

@@ -149,7 +149,7 @@ namespace DGWStatusAgent
         private void OnHandleMnisMessage(object sender, MnisMessage message, IPEndPoint remoteEndpoint)
         {
             // Events are dropped once the service is stopping. The flag is volatile because it is
-            // set on the runner thread and read on the threads that raise events.
+            // set on the runner thread or at shutdown and read on the threads that raise events.
             if (!_stoppingService)
             {
                 // All processing is posted to the single runner queue, so message handling, status
@@ -198,6 +198,9 @@ namespace DGWStatusAgent
         public void HandleShutdown()
         {
             log.Warn("AgentService.HandleShutdown: Shutting down MNIS Status Agent");
+            // Set first so events still queued on the runner are dropped instead of running against
+            // the link manager cleared below.
+            _stoppingService = true;
             // Handlers are removed before the links are torn down so no new events are queued
             // during shutdown. A new delegate removes the registered one because delegates compare
             // equal when target and method match.
@@ -215,6 +218,14 @@ namespace DGWStatusAgent
                 _linkManager.RemoveLinks();
                 _linkManager.Dispose();
                 _linkManager = null;
+            }
+            if (_broadcastManager != null)
+            {
+                // Discovery may still be running, when fewer than two gateways were linked.
+                _broadcastManager.DeregisterMnisMessageReceivedHander(new MnisMessageReceived(this.OnHandleMnisMessage));
+                _broadcastManager.RemoveLinks();
+                _broadcastManager.Dispose();
+                _broadcastManager = null;
             }
             if (_pipeServer != null)
             {

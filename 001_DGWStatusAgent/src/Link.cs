@@ -167,10 +167,10 @@ namespace DGWStatusAgent
 
         /// <summary>
         /// With cleanup false the timers are only stopped and can be restarted after a new
-        /// Initialize. With cleanup true they are disposed and the fields set to null, and
-        /// LinkStatusChange, RetryConnection and HandleTimerEvent use them without a null check.
-        /// Either way the connectors are dropped, so Initialize must run again before the link is
-        /// used.
+        /// Initialize. With cleanup true all three are disposed and the link type's own fields set
+        /// to null, and LinkStatusChange, RetryConnection and HandleTimerEvent use them without a
+        /// null check. Either way the connectors are dropped, so Initialize must run again before
+        /// the link is used.
         /// </summary>
         public void Deinitialize(bool cleanup)
         {
@@ -198,6 +198,8 @@ namespace DGWStatusAgent
                         _ctrlChnlReconnectionTimer = null;
                         temCtrlChnlReconnectionTimer.Dispose();
                     }
+                    // Every link type creates the broadcast timer too.
+                    _broadcastTimer?.Dispose();
                 }
 
                 // A new delegate to the same method on this instance compares equal to the one
@@ -227,6 +229,9 @@ namespace DGWStatusAgent
                         _broadcastTimer = null;
                         temBroadcastTimer.Dispose();
                     }
+                    // Every link type creates the keep-alive and reconnection timers too.
+                    _keepAliveTimer?.Dispose();
+                    _ctrlChnlReconnectionTimer?.Dispose();
                 }
 
                 _discChnlLink.DeregisterIncomingDataHandler(new MessageRecivedHandle(OnHandleIncomingDiscPacket));
@@ -512,6 +517,14 @@ namespace DGWStatusAgent
                         _ctrlChnlReconnectionTimer = null;
                         temCtrlChnlReconnectionTimer.Stop();
                         temCtrlChnlReconnectionTimer.Dispose();
+                    }
+
+                    if (null != _broadcastTimer)
+                    {
+                        System.Timers.Timer temBroadcastTimer = _broadcastTimer;
+                        _broadcastTimer = null;
+                        temBroadcastTimer.Stop();
+                        temBroadcastTimer.Dispose();
                     }
 
                     if (null != _ctrlChnlLink)

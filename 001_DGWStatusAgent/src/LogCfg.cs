@@ -25,6 +25,8 @@ namespace DGWStatusAgent
                     "DGWStatusAgent.log.config"));
                 m_configXml = new XmlDocument();
                 m_configXml.LoadXml(inFile.ReadToEnd());
+                // Closing the reader closes the resource stream too.
+                inFile.Dispose();
 
                 // overwrite log file path
                 XmlNode fileNode = m_configXml.SelectSingleNode("log4net/appender/file");

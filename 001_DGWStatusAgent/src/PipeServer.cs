@@ -38,8 +38,8 @@ namespace DGWStatusAgent
         }
         public void Start()
         {
-            // The waiting flag stops a second wait from starting while one is pending. Only a
-            // completed connection clears it.
+            // The waiting flag stops a second wait from starting while one is pending. A completed
+            // connection clears it, and so does a wait that fails to start or to complete.
             if (_pipeServer != null && !_pipeServer.IsConnected && !_isWaitingForClient)
             {
                 log.InfoFormat("PipeServer::Start: Pipe connected flag [{0}]", _pipeServer.IsConnected);
@@ -50,12 +50,15 @@ namespace DGWStatusAgent
                 }
                 catch (ObjectDisposedException)
                 {
+                    _isWaitingForClient = false;
                     log.Warn("Pipe is closed");
                 }catch (InvalidOperationException)
                 {
+                    _isWaitingForClient = false;
                     log.Warn("Pipe handle has not been set");
                 }catch (IOException)
                 {
+                    _isWaitingForClient = false;
                     log.Warn("Pipe connection has been broken");
                 }
             }
@@ -87,12 +90,15 @@ namespace DGWStatusAgent
                 }
                 catch (ObjectDisposedException)
                 {
+                    _isWaitingForClient = false;
                     log.Warn("Pipe is closed");
                 }catch (InvalidOperationException)
                 {
+                    _isWaitingForClient = false;
                     log.Warn("Pipe handle has not been set");
                 }catch (IOException)
                 {
+                    _isWaitingForClient = false;
                     log.Warn("Pipe connection has been broken");
                 }
             }
@@ -176,8 +182,8 @@ namespace DGWStatusAgent
         /// </summary>
         private void PipeMonitorThread(Object data)
         {
-            while (_pipeServer != null && 
-                _pipeServer.IsConnected &&
+            // The field is read once, so a Stop that clears it between the checks ends the loop.
+            while (_pipeServer?.IsConnected == true &&
                 !_isPipeServerStopped)
             {
                 // ServiceMonitorDelay is in seconds, so a value of 5 pauses 5000 ms between pings.

@@ -130,7 +130,8 @@ namespace DGWStatusAgent
         private IPEndPoint GetIFAddressForRemoteIP(IPAddress remoteIp)
         {
             // From http://stackoverflow.com/questions/18822504/c-sharp-how-to-get-current-ip-address-used-in-a-particular-network-interface-i
-            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            // Disposed when the method returns or the query throws.
+            using Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
             // Only the address matters to the query; the port is 0. The socket is IPv4, so
             // remoteIp must be an IPv4 address.

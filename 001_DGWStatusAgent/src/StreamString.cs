@@ -31,7 +31,13 @@ namespace DGWStatusAgent
             len = tmp * 256;
             len += ioStream.ReadByte();
             byte[] inBuffer = new byte[len];
-            ioStream.Read(inBuffer, 0, len);
+            // A frame can arrive over several reads; reading stops early only at the stream's end.
+            int offset = 0;
+            int read;
+            while (offset < len && (read = ioStream.Read(inBuffer, offset, len - offset)) > 0)
+            {
+                offset += read;
+            }
 
             return streamEncoding.GetString(inBuffer);
         }
@@ -41,7 +47,7 @@ namespace DGWStatusAgent
             byte[] outBuffer = streamEncoding.GetBytes(outString);
             int len = outBuffer.Length;
             // Lengths above 65535 are clipped so the count fits in the two prefix bytes. Only that
-            // many bytes are written.
+            // many bytes are written, and counted in the returned length.
             if (len > UInt16.MaxValue)
             {
                 len = (int)UInt16.MaxValue;
@@ -51,7 +57,7 @@ namespace DGWStatusAgent
             ioStream.Write(outBuffer, 0, len);
             ioStream.Flush();
 
-            return outBuffer.Length + 2;
+            return len + 2;
         }
     }
 }

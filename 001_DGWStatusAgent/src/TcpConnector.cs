@@ -287,9 +287,22 @@ namespace DGWStatusAgent
 
         private void WriteCallback(IAsyncResult result)
         {
-            if (_stream != null)
+            // A write that fails after it started, as when the peer resets the connection, is
+            // reported like one that fails to start.
+            try
             {
-                _stream.EndWrite(result);
+                if (_stream != null)
+                {
+                    _stream.EndWrite(result);
+                }
+            }
+            catch (Exception ex)
+            {
+                log.WarnFormat("TcpConnector.WriteCallback: TCP Write failed to {0}:{1}  Encountered exception {2}", _remoteEndpoint.Address, _remoteEndpoint.Port, ex);
+                if (LinkStatusChange != null)
+                {
+                    LinkStatusChange(LinkStatus.Disconnected);
+                }
             }
         }
 
@@ -301,7 +314,7 @@ namespace DGWStatusAgent
         private byte[] CheckBuffer()
         {
             byte[] msg = null;
-            if (_incomingMessageBuffer.Count > 2)
+            if (_incomingMessageBuffer.Count >= 2)
             {
                 ushort msgSize = Utils.GetU16Bit((_incomingMessageBuffer.GetRange(0, 2)).ToArray(), 0);
                 if (_incomingMessageBuffer.Count >= msgSize + 2)

@@ -16,7 +16,7 @@ namespace DGWStatusAgent
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         /// <summary>
-        /// Null until StartServer succeeds, and null again after a failed start.
+        /// Null until StartServer succeeds, and null again after a failed start or a stop.
         /// </summary>
         private UdpClient _udpClient = null;
         private readonly IPEndPoint _localEndPoint = null;
@@ -46,9 +46,12 @@ namespace DGWStatusAgent
             try
             {
                 // Closing the previous client frees the local endpoint so it can be bound again.
+                // It is let go first, so its failing receive is not taken for the new client's.
                 if (_udpClient != null)
                 {
-                    _udpClient.Close();
+                    UdpClient previousClient = _udpClient;
+                    _udpClient = null;
+                    previousClient.Close();
                 }
 
                 // Setup a new connection with our local IP & port used to receive UDP datagrams.
@@ -90,10 +93,9 @@ namespace DGWStatusAgent
             }
             try
             {
-                // Shutdown runs before Close to stop both directions. The finally block raises
-                // Disconnected even when shutdown fails.
+                // Shutdown runs before Close to stop both directions. The finally block closes and
+                // clears the client and raises Disconnected even when shutdown fails.
                 _udpClient.Client.Shutdown(SocketShutdown.Both);
-                _udpClient.Close();
             }
             catch (SocketException se)
             {
@@ -101,6 +103,9 @@ namespace DGWStatusAgent
             }
             finally
             {
+                UdpClient stoppedClient = _udpClient;
+                _udpClient = null;
+                stoppedClient.Close();
                 if (LinkStatusChange != null)
                 {
                     LinkStatusChange(LinkStatus.Disconnected);
@@ -181,14 +186,15 @@ namespace DGWStatusAgent
             catch (Exception ex)
             {
                 // Closing the client completes the pending receive with an exception, so stopping
-                // the server also ends up here and raises LinkLost.
+                // or restarting the server also ends up here. Only a failure of the client in use
+                // raises LinkLost.
                 log.DebugFormat("UdpConnector.ReceiveCallback: Encountered exception to [{0}:{1}]", _remoteEndPoint.Address, _remoteEndPoint.Port, ex);
                 SocketException sexc = ex as SocketException;
                 if(sexc != null)
                 {
                     log.DebugFormat("Socket exception error code: {0}", sexc.ErrorCode);
                 }
-                if (LinkStatusChange != null)
+                if (LinkStatusChange != null && ((UdpState)result.AsyncState).Client == _udpClient)
                 {
                     LinkStatusChange(LinkStatus.LinkLost);
                 }
