@@ -88,15 +88,18 @@ namespace DGWStatusAgent.Tests
         }
 
         /// <summary>
-        /// A service of the agent's name that only records its custom commands.
+        /// A service of the agent's name that only records its custom commands, and takes its
+        /// time to stop.
         /// </summary>
         private sealed class RecordingService : ServiceBase
         {
             public readonly List<int> Commands = new List<int>();
             private readonly Thread _run;
+            private readonly int _stopMilliseconds;
 
-            public RecordingService()
+            public RecordingService(int stopMilliseconds = 0)
             {
+                _stopMilliseconds = stopMilliseconds;
                 ServiceName = AgentConstants.AGENTSERVICENAME;
                 _run = new Thread(() => Run(new ServiceBase[] { this }));
                 _run.Start();
@@ -107,6 +110,16 @@ namespace DGWStatusAgent.Tests
             protected override void OnCustomCommand(int command)
             {
                 lock (Commands) Commands.Add(command);
+            }
+
+            protected override void OnStop()
+            {
+                Thread.Sleep(_stopMilliseconds);
+            }
+
+            public bool Stopped
+            {
+                get { return _run.Join(10000); }
             }
 
             public void Stop()
@@ -256,6 +269,13 @@ namespace DGWStatusAgent.Tests
                     service.WaitForStatus(ServiceControllerStatus.Running, InstalledAgent.Patience);
                     Assert.NotEqual(first.Id, agent.Process.Id);
                     agent.Stop(service);
+
+                    // A service that takes longer than half a second to stop is started again too.
+                    var slow = new RecordingService(1500);
+                    Click("Apply Configuration");
+                    Assert.True(slow.Stopped);
+                    service.WaitForStatus(ServiceControllerStatus.Running, InstalledAgent.Patience);
+                    agent.Stop(service);
                 }
             }
             finally
@@ -269,9 +289,19 @@ namespace DGWStatusAgent.Tests
         {
             Assert.NotNull(Tray);
             NotifyIcon icon = Field<NotifyIcon>("_notifyIcon");
-            Click("Exit");
+            using (var server = new NamedPipeServerStream(AgentConstants.NAMEDPIPE, PipeDirection.InOut, 1))
+            {
+                server.WaitForConnection();
+                Click("Exit");
+            }
             Assert.True(_uiThread.Join(10000));
             Assert.False(icon.Visible);
+
+            // The pipe client, disconnected while its read was pending, does not connect again.
+            using (var server = new NamedPipeServerStream(AgentConstants.NAMEDPIPE, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+            {
+                Assert.False(server.BeginWaitForConnection(null, null).AsyncWaitHandle.WaitOne(2000));
+            }
         }
     }
 }

@@ -25,6 +25,7 @@ namespace SystemTrayController
         private MenuItem _openConfigFolderMenuItem;
         private MenuItem _applyConfigFolderMenuItem;
         private PipeClient _pipeClient;                         // Pipe Client (IPC)
+        private Control _uiControl;                             // Hands events from other threads to the UI thread
 
         public AgentServiceControllerContext()
         {
@@ -32,6 +33,10 @@ namespace SystemTrayController
             // listener thread starts is missed.
             _pipeClient = new PipeClient();
             _pipeClient.RegisterIncomingPipeMessageHandler(OnIncomingPipeMessage);
+
+            // Created on the UI thread, so pipe and WMI events can be handed to it.
+            _uiControl = new Control();
+            _uiControl.CreateControl();
 
             // Initialize Gateway Type Menu Item(s)
             _gwMenuItem = new MenuItem("Gateways");
@@ -116,13 +121,18 @@ namespace SystemTrayController
 
             ManagementEventWatcher watcher = new ManagementEventWatcher(wqlEvent);
             watcher.EventArrived += new EventArrivedEventHandler(OnSrvcEvent);
-            // The watcher is not kept in a field, and it raises events on a WMI thread rather than
-            // the UI thread.
+            // The watcher is not kept in a field, and it raises events on a WMI thread; OnSrvcEvent
+            // hands them to the UI thread.
             watcher.Start();
         }
 
         private void OnSrvcEvent(object sender, EventArrivedEventArgs e)
         {
+            if (_uiControl.InvokeRequired)
+            {
+                _uiControl.BeginInvoke(new EventArrivedEventHandler(OnSrvcEvent), sender, e);
+                return;
+            }
             string ClassName = e.NewEvent.ClassPath.ClassName;
             ManagementBaseObject newEvent = (ManagementBaseObject)e.NewEvent["TargetInstance"];
             string state = (string)newEvent["State"];
@@ -340,7 +350,7 @@ namespace SystemTrayController
 
                 ServiceController rtaSvcController = new ServiceController(AgentConstants.AGENTSERVICENAME);
 
-                TimeSpan timeout = TimeSpan.FromMilliseconds(500);
+                TimeSpan timeout = TimeSpan.FromSeconds(30);
 
                 // A stop is only sent from Running or StartPending; stopping an already stopped
                 // service would throw InvalidOperationException.
@@ -348,8 +358,8 @@ namespace SystemTrayController
                     rtaSvcController.Status.Equals(ServiceControllerStatus.Running))
                 {
                     rtaSvcController.Stop();
-                    // The 500 ms wait can expire before the service stops; TimeoutException is
-                    // caught below and the restart is abandoned silently.
+                    // The service is given 30 s to stop; only one that takes longer is not started
+                    // again (TimeoutException is caught below).
                     rtaSvcController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
                 }
 
@@ -362,12 +372,13 @@ namespace SystemTrayController
 
                 timeout = TimeSpan.FromMilliseconds(500);
 
-                // StopPending is accepted as well, so Start may be sent while the service is still
-                // stopping and fail with InvalidOperationException.
+                // A service still stopping is waited for, since Start would fail with
+                // InvalidOperationException before it has stopped.
                 if (rtaSvcController.Status.Equals(ServiceControllerStatus.StopPending) ||
                     rtaSvcController.Status.Equals(ServiceControllerStatus.Stopped)
                     )
                 {
+                    rtaSvcController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                     rtaSvcController.Start();
                     rtaSvcController.WaitForStatus(ServiceControllerStatus.Running, timeout);
                 }
@@ -410,6 +421,14 @@ namespace SystemTrayController
         /// <param name="message"></param>
         private void OnIncomingPipeMessage(object sender, string message)
         {
+            // Pipe callbacks run on a thread pool thread; the icon and menus are changed on the UI
+            // thread.
+            if (_uiControl.InvokeRequired)
+            {
+                _uiControl.BeginInvoke(new PipeMessageHandler(OnIncomingPipeMessage), sender, message);
+                return;
+            }
+
             // Message format is "type,gwType[,state]". Fields 1 and 2 are required for
             // ACTIVE_GW with a nonzero id and for GW_STATUS, otherwise indexing throws.
             string[] msgContent = message.Split(',');
@@ -441,8 +460,6 @@ namespace SystemTrayController
                             siteState = " ";
                         }
 
-                        // Pipe callbacks run on a thread pool thread, not the UI thread, and
-                        // update the icon and menus from there.
                         UpdateNotifyIcon(this, "Selected GW:", siteState);
 
                         switch (id)

@@ -17,8 +17,7 @@ namespace SystemTrayController
         public event PipeMessageHandler PipeMessageHandler;
 
         /// <summary>
-        /// The stream is created on the listener thread in ConnectToPipe; until then it is null,
-        /// and Disconnect before then fails.
+        /// The stream is created on the listener thread in ConnectToPipe; until then it is null.
         /// </summary>
         private NamedPipeClientStream _pipeClient;
         private StreamString _pipeStream;
@@ -53,7 +52,7 @@ namespace SystemTrayController
         public void Disconnect()
         {
             _isDisconnecting = true;
-            _pipeClient.Close();
+            _pipeClient?.Close();
         }
 
         private void PipeListenerThread(object data)
@@ -65,6 +64,8 @@ namespace SystemTrayController
 
         private void ConnectToPipe()
         {
+            // The stream of the previous connection is closed before it is replaced.
+            _pipeClient?.Close();
             _pipeClient = new NamedPipeClientStream(".", AgentConstants.NAMEDPIPE, PipeDirection.In, PipeOptions.Asynchronous);
             // Connect blocks with no timeout until the service opens the pipe server, so it is run
             // on the thread pool.
@@ -107,8 +108,14 @@ namespace SystemTrayController
         {
             int bytes = 0;
 
-            // After Disconnect EndRead is skipped, bytes stays 0 and the code goes to the
-            // reconnect path.
+            // After Disconnect the client stops listening: it neither reconnects nor reads again.
+            if (_isDisconnecting)
+            {
+                return;
+            }
+
+            // On a pipe that is no longer connected EndRead is skipped, bytes stays 0 and the code
+            // goes to the reconnect path.
             if (_pipeClient.IsConnected && !_isDisconnecting && _pipeClient.CanRead)
             {
                 try

@@ -20,9 +20,8 @@ namespace SystemTrayController
             // Only allow one instance of the Monitor to run unless we are debugging in Visual Studio
             if (Debugger.IsAttached)
             {
-                // With a debugger attached, the count of one (this process) never equals 0, so
-                // Main exits without showing the tray.
-                allowableproceses = 0;
+                // With a debugger attached any number of instances may run.
+                allowableproceses = proceses.Count();
             }
             else
             {
