@@ -77,7 +77,7 @@ namespace DGWStatusAgent
             // the same when the registry value is absent.
             _eventLogSource = eventLogSource;
             _runner = new TaskRunner(GetType().Name);
-            _currentLogLevel = 1;
+            _currentLogLevel = AgentConstants.LOGLEVEL1;
             _pipeServer = new PipeServer();
             _routeManager = new RouteManager();
         }
@@ -380,15 +380,13 @@ namespace DGWStatusAgent
             {
                 // Registry.GetValue takes the hive as part of the key name, so the full path is
                 // built here.
-                string regHive = "HKEY_LOCAL_MACHINE";
-                string regLogLevel = "Software\\Pritatro\\GARLEVIK Network Interface Service Status Agent";
-                string regPathLogLevel = regHive + "\\" + regLogLevel;
+                string regPathLogLevel = AgentConstants.LOCALMACHINEROOT + "\\" + AgentConstants.KEYPATH;
                 try
                 {
                     // GetValue returns null when the key is missing and the default 1 when only
                     // the value is missing. A value outside 0 to 255 makes Convert.ToByte throw,
                     // and the level stays unchanged.
-                    object regLogLevelValue = Registry.GetValue(regPathLogLevel, "LoggingLevel", (byte)1);
+                    object regLogLevelValue = Registry.GetValue(regPathLogLevel, AgentConstants.VALUENAME, AgentConstants.LOGLEVEL1);
                     if (regLogLevelValue != null)
                     {
                         _currentLogLevel = Convert.ToByte(regLogLevelValue);
@@ -494,7 +492,7 @@ namespace DGWStatusAgent
             // Routes are managed only when no service with this name is installed. The service
             // list is queried on every call.
             ServiceController serviceController = ServiceController.GetServices()
-                .FirstOrDefault(s => s.ServiceName == "mtrbgwsvc");
+                .FirstOrDefault(s => s.ServiceName == AgentConstants.GWSRVCNAME);
             if (serviceController == null)
             {
                 foreach (var link in _linkManager.ciLinks.Values)
@@ -537,7 +535,7 @@ namespace DGWStatusAgent
             }
             else
             {
-                log.FatalFormat("AgentService.UpdateRoutes: Cannot update routes, {0} service exists", "mtrbgwsvc");
+                log.FatalFormat("AgentService.UpdateRoutes: Cannot update routes, {0} service exists", AgentConstants.GWSRVCNAME);
 
                 try
                 {
@@ -545,7 +543,7 @@ namespace DGWStatusAgent
                     // InvalidOperationException from Stop, such as for a missing service, is
                     // ignored.
                     _stoppingService = true;
-                    ServiceController service = new ServiceController("midarix");
+                    ServiceController service = new ServiceController(AgentConstants.AGENTSERVICENAME);
                     service.Stop();
                     service.Close();
                     service = null;

@@ -15,19 +15,19 @@ namespace DGWStatusAgent
         #region Default configuration params
 
         // Networking
-        private ushort _broadcastUDPPort = 50005;
+        private ushort _broadcastUDPPort = CfgDefaults.BROADCAST_UDP_PORT_DEFAULT;
 
         // Timer
-        private int _keepAliveDelay = 5;
-        private int _reconnectionDelay = 5;
-        private int _broadcastDelay = 5;
-        private int _serviceMonitorDelay = 5;
+        private int _keepAliveDelay = CfgDefaults.KEEPALIVE_TIMEOUT_DEFAULT;
+        private int _reconnectionDelay = CfgDefaults.RECONNECTION_DELAY_DEFAULT;
+        private int _broadcastDelay = CfgDefaults.BROADCAST_DELAY_DEFAULT;
+        private int _serviceMonitorDelay = CfgDefaults.SERVICE_MONITOR_DEFAULT;
 
         // Remote & Local endpoints
         private List<IpPortPair> _remotegatewayIpPortList;
         private List<AvailLocalPort> _localPortList;
-        private string _localIpAddr = "0.0.0.0";
-        private ushort _localUDPPort = 0;
+        private string _localIpAddr = CfgDefaults.IP_ADDR_DEFAULT;
+        private ushort _localUDPPort = CfgDefaults.LOCAL_UDP_PORT_DEFAULT;
 
         #endregion
 
@@ -95,7 +95,7 @@ namespace DGWStatusAgent
             try
             {
                 var fullPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) 
-                    + @"\Motorola\GARLEVIK Network Interface Service Status Agent\Config\midarix.xml";
+                    + AgentConstants.DEFAULT_CONFIG_DIRECTORY + "midarix.xml";
 
                 var config = XDocument.Load(fullPath);
                 // Every lookup below assumes the root element is "status_agent_config".

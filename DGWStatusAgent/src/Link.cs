@@ -307,7 +307,7 @@ namespace DGWStatusAgent
             {
                 case TimerID.KeepAliveTimer:
                     {
-                        if (_keepAlivesMissed <= 3)//Max Keep alives missed
+                        if (_keepAlivesMissed <= AgentConstants.MAX_KEEP_ALIVES_MISSED)
                         {
                             SendKeepAlive(sender);
                             _keepAlivesMissed++;

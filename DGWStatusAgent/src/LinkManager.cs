@@ -130,7 +130,7 @@ namespace DGWStatusAgent
                 Link ctrlLink = null;
                 // At most two control links are kept. Links removed with removeLink false still
                 // count toward the limit.
-                if (_ciLinks.Count < 2)
+                if (_ciLinks.Count < AgentConstants.MAX_DATA_GW)
                 {
                     // ipExists stays true only when no existing link already uses this gateway
                     // address. A second response from the same gateway therefore creates no link.
@@ -198,7 +198,7 @@ namespace DGWStatusAgent
         public bool AreAllLinksConnected()
         {
             bool areAllConnected = true;
-            if (_ciLinks.Count < 2)
+            if (_ciLinks.Count < AgentConstants.MAX_DATA_GW)
             {
                 areAllConnected = false;
             }
@@ -388,7 +388,7 @@ namespace DGWStatusAgent
             Random rnd = new Random();
             MnisCtrlChnlMessage SetOptionsReq = new SetOptionsRequestMessage();
             ((SetOptionsRequestMessage)SetOptionsReq).RequestId = Convert.ToUInt32(rnd.Next(1, 268435455));
-            ((SetOptionsRequestMessage)SetOptionsReq).CurrentCIVersion = 2;
+            ((SetOptionsRequestMessage)SetOptionsReq).CurrentCIVersion = Constants.CI_CURRENT_PROTOCOL_VERSION;
             ((SetOptionsRequestMessage)SetOptionsReq).KeepAliveInterval = (ushort)_cfgMgr.KeepAliveDelay;
             // This goes through the queue, so it is sent after the current status handling
             // finishes. It is dropped if the link has left Connected by then.

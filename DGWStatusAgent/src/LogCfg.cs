@@ -51,13 +51,13 @@ namespace DGWStatusAgent
             String levelstr = "";
             switch (loglevel)
             {
-                case 1:
+                case AgentConstants.LOGLEVEL1:
                     levelstr = "Warn";
                     break;
-                case 2:
+                case AgentConstants.LOGLEVEL2:
                     levelstr = "Info";
                     break;
-                case 3:
+                case AgentConstants.LOGLEVEL3:
                     levelstr = "Debug";
                     break;
                 default:

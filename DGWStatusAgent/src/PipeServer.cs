@@ -33,7 +33,7 @@ namespace DGWStatusAgent
             // Created signalled, so the WaitOne calls on it return at once unless it is reset.
             _stoppedEvent = new ManualResetEvent(true);
             _pipeDisconnected = new ManualResetEvent(false);
-            _pipeServer = new NamedPipeServerStream("midarixpipe", PipeDirection.InOut, 1,
+            _pipeServer = new NamedPipeServerStream(AgentConstants.NAMEDPIPE, PipeDirection.InOut, 1,
                                          PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         }
         public void Start()

@@ -209,26 +209,26 @@ namespace DGWStatusAgent
             routeInfo.dwForwardDest = IpToInt32(destIPStr); //destination net IP
             routeInfo.dwForwardNextHop = IpToInt32(defaultgateway);
             // A /8 mask, matching the x.0.0.0 destinations built by AddRoute and DeleteRoute.
-            routeInfo.dwForwardMask = IpToInt32("255.0.0.0");
+            routeInfo.dwForwardMask = IpToInt32(AgentConstants.NETMASK);
             routeInfo.dwForwardIfIndex = interfaceIndex;
             routeInfo.dwForwardProto = ForwardProtocol.NetMGMT;
             routeInfo.dwForwardMetric1 = 30;
 
             result = CreateIpForwardEntry(ref routeInfo);
 
-            if (result == 0)
+            if (result == AgentConstants.NO_ERROR)
             {
                 log.Info("RouteHandler.CreateRouteEntry: Route Added Successfully");
-            } else if (result == 5)
+            } else if (result == AgentConstants.ERROR_ACCESS_DENIED)
             {
                 // unlikely error
                 log.Error("RouteHandler.CreateRouteEntry: Route Add failed - access denied!");
-            } else if (result == 87)
+            } else if (result == AgentConstants.ERROR_INVALID_PARAMETER)
             {
                 // one of the args is invalid
                 log.Error("RouteHandler.CreateRouteEntry: Invalid Parameter");
             }
-            else if (result == 5010)
+            else if (result == AgentConstants.ERROR_OBJECT_ALREADY_EXISTS)
             {
                 log.Error("RouteHandler.CreateRouteEntry: Entry already exists!");
             }
@@ -252,26 +252,26 @@ namespace DGWStatusAgent
             // row.
             routeInfo.dwForwardDest = IpToInt32(destIPStr); //destination net IP
             routeInfo.dwForwardNextHop = IpToInt32(defaultgateway);
-            routeInfo.dwForwardMask = IpToInt32("255.0.0.0");
+            routeInfo.dwForwardMask = IpToInt32(AgentConstants.NETMASK);
             routeInfo.dwForwardIfIndex = interfaceIndex;
             routeInfo.dwForwardProto = ForwardProtocol.NetMGMT;
             routeInfo.dwForwardMetric1 = 30;
             result = DeleteIpForwardEntry(ref routeInfo);
 
-            if(result == 0)
+            if(result == AgentConstants.NO_ERROR)
             {
                 log.Info("AgentService.DeleteRouteEntry: Old entry successfully deleted");
-            } else if (result == 1168)
+            } else if (result == AgentConstants.ERROR_NOT_FOUND)
             {
                 // A route that does not exist is logged at Info, not as an error, so deleting
                 // before adding is harmless.
                 log.Info("AgentService.DeleteRouteEntry: Entry does NOT exist");
             }
-            else if (result == 87)
+            else if (result == AgentConstants.ERROR_INVALID_PARAMETER)
             {
                 log.Error("AgentService.DeleteRouteEntry: Could not delete old gateway - input parameter invalid!");
             }
-            else if (result == 5)
+            else if (result == AgentConstants.ERROR_ACCESS_DENIED)
             {
                 log.Error("AgentService.DeleteRouteEntry: Could not delete old gateway - access denied!");
             }
