@@ -100,7 +100,7 @@ namespace DGWStatusAgent
             // Any configured remote endpoint selects static mode for the whole service lifetime.
             // An empty list selects broadcast discovery, and only then is _broadcastManager
             // created.
-            uint ciInterfaceCount = (uint)remoteIpPortList.Count;
+            int ciInterfaceCount = remoteIpPortList.Count;
             if (ciInterfaceCount > 0)
             {
                 _isCIConfigStatic = true;
@@ -276,25 +276,25 @@ namespace DGWStatusAgent
                             break;
 
                         case (OpCode.MNIS_CI_DATA_GW_INFO_QUERY_RES):
-                            var message1 = message as GWInfoQueryResponseMessage;
+                            var infoResponse = message as GWInfoQueryResponseMessage;
                             log.DebugFormat("AgentService.Queued_OnReceiveMnisMessage: MnisMessageReceived from Link[{0}] Opcode[{1}] GWType[{2}] CAINetworkID[{3}]"
-                                , link.connectionID, message1.OpCode, message1.GWType, message1.CAINetworkID);
+                                , link.connectionID, infoResponse.OpCode, infoResponse.GWType, infoResponse.CAINetworkID);
 
-                            link.GwType = (GWType)message1.GWType;
-                            link.GwSiteID = message1.GWSiteID;
+                            link.GwType = (GWType)infoResponse.GWType;
+                            link.GwSiteID = infoResponse.GWSiteID;
                             // The network ID must be stored here because the route added by
                             // UpdateRoutes after the status response uses it.
-                            link.CAINetworkID = message1.CAINetworkID;
+                            link.CAINetworkID = infoResponse.CAINetworkID;
 
                             SendDataGWStatusReq(sender);
                             break;
 
                         case (OpCode.MNIS_CI_DATA_GW_STATUS_RES):
-                            var message2 = message as MnisCIDataGwStatusRes;
+                            var statusResponse = message as MnisCIDataGwStatusRes;
                             log.WarnFormat("AgentService.Queued_OnReceiveMnisMessage: MnisMessageReceived from Link[{0}] Opcode[{1}] GWOperationStatus[{2}]"
-                                , link.connectionID, message.OpCode, (GWOperationStatusType)message2.GWOperationStatus);
+                                , link.connectionID, message.OpCode, (GWOperationStatusType)statusResponse.GWOperationStatus);
 
-                            link.OperationStatusType = (GWOperationStatusType)message2.GWOperationStatus;
+                            link.OperationStatusType = (GWOperationStatusType)statusResponse.GWOperationStatus;
 
                             // The client is told about every status response, even when the active
                             // gateway does not change.

@@ -17,8 +17,7 @@ namespace DGWStatusAgent
     {
         /// <summary>
         /// Each constructed Link takes the next value, starting at 1. LinkManager uses it as the
-        /// dictionary key, so two links must never share one; the shown code only ever increments
-        /// it.
+        /// dictionary key, so two links must never share one; it is only ever incremented.
         /// </summary>
         public static uint unique_connection_ID_ = 1;
 
@@ -143,13 +142,13 @@ namespace DGWStatusAgent
         {
             _remoteIP = remoteIP;
             _remotePort = remotePort;
-            _remoteEndPoint = new IPEndPoint(_remoteIP, (int)_remotePort);
+            _remoteEndPoint = new IPEndPoint(_remoteIP, _remotePort);
 
             log.WarnFormat("Link.Initialize: Link[{0}] RemoteEndpoint[{1}:{2}]", _connectionID, _remoteIP, _remotePort);
 
             if (LinkStatusType.TCP == _linkType)
             {
-                _ctrlChnlLink = new TcpConnector(_remoteIP, (int)_remotePort, _localIP, _localPort);
+                _ctrlChnlLink = new TcpConnector(_remoteIP, _remotePort, _localIP, _localPort);
                 // Handlers are registered before Connect, so a status change or packet raised
                 // during Connect reaches this link.
                 _ctrlChnlLink.RegisterLinkStatusHandler(new LinkStatusUpdate(OnHandleLinkStatusChange));
@@ -158,7 +157,7 @@ namespace DGWStatusAgent
             }
             else
             {
-                _discChnlLink = new UdpConnector(_remoteIP, (int)_remotePort, _localIP, _localPort);
+                _discChnlLink = new UdpConnector(_remoteIP, _remotePort, _localIP, _localPort);
                 _discChnlLink.RegisterLinkStatusHandler(new LinkStatusUpdate(OnHandleLinkStatusChange));
                 _discChnlLink.RegisterIncomingDataHandler(new MessageRecivedHandle(OnHandleIncomingDiscPacket));
                 _discChnlLink.StartServer();
@@ -237,10 +236,10 @@ namespace DGWStatusAgent
                 _discChnlLink.DeregisterIncomingDataHandler(new MessageRecivedHandle(OnHandleIncomingDiscPacket));
                 _discChnlLink.DeregisterLinkStatusHandler(new LinkStatusUpdate(OnHandleLinkStatusChange));
 
-                UdpConnector temindDiscChnlLink = _discChnlLink;
+                UdpConnector temDiscChnlLink = _discChnlLink;
                 _discChnlLink = null;
-                temindDiscChnlLink.StopServer();
-                temindDiscChnlLink.Dispose();
+                temDiscChnlLink.StopServer();
+                temDiscChnlLink.Dispose();
             }
         }
 
@@ -538,10 +537,10 @@ namespace DGWStatusAgent
                     //UDP - Discovery link   
                     if (null != _discChnlLink)
                     {
-                        UdpConnector temindDiscChnlLink = _discChnlLink;
+                        UdpConnector temDiscChnlLink = _discChnlLink;
                         _discChnlLink = null;
-                        temindDiscChnlLink.StopServer();
-                        temindDiscChnlLink.Dispose();
+                        temDiscChnlLink.StopServer();
+                        temDiscChnlLink.Dispose();
                     }
                 }
                 disposed = true;

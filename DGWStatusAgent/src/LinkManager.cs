@@ -132,20 +132,20 @@ namespace DGWStatusAgent
                 // count toward the limit.
                 if (_ciLinks.Count < AgentConstants.MAX_DATA_GW)
                 {
-                    // ipExists stays true only when no existing link already uses this gateway
+                    // isNewGateway stays true only when no existing link already uses this gateway
                     // address. A second response from the same gateway therefore creates no link.
-                    bool ipExists = true;
+                    bool isNewGateway = true;
                     //Check if the GW IP address already exists as part of ciLInks list
                     foreach (Link iter in _ciLinks.Values)
                     {
                         if ((null != iter.RemoteEndPoint) && (true == iter.RemoteEndPoint.Address.Equals(remoteEndpoint.Address)))
                         {
-                            ipExists = false;
+                            isNewGateway = false;
                             break;
                         }
                     }
 
-                    if (true == ipExists)
+                    if (true == isNewGateway)
                     {
                         //Create and persist control channel link
                         ctrlLink = CreateLink();
@@ -386,10 +386,10 @@ namespace DGWStatusAgent
             // KeepAliveInterval sends the same seconds value that drives the local keep-alive
             // timer, cast to 16 bits.
             Random rnd = new Random();
-            MnisCtrlChnlMessage SetOptionsReq = new SetOptionsRequestMessage();
-            ((SetOptionsRequestMessage)SetOptionsReq).RequestId = Convert.ToUInt32(rnd.Next(1, 268435455));
-            ((SetOptionsRequestMessage)SetOptionsReq).CurrentCIVersion = Constants.CI_CURRENT_PROTOCOL_VERSION;
-            ((SetOptionsRequestMessage)SetOptionsReq).KeepAliveInterval = (ushort)_cfgMgr.KeepAliveDelay;
+            SetOptionsRequestMessage SetOptionsReq = new SetOptionsRequestMessage();
+            SetOptionsReq.RequestId = Convert.ToUInt32(rnd.Next(1, 268435455));
+            SetOptionsReq.CurrentCIVersion = Constants.CI_CURRENT_PROTOCOL_VERSION;
+            SetOptionsReq.KeepAliveInterval = (ushort)_cfgMgr.KeepAliveDelay;
             // This goes through the queue, so it is sent after the current status handling
             // finishes. It is dropped if the link has left Connected by then.
             SendMnisMessage(SetOptionsReq, sender);

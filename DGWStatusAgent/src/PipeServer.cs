@@ -66,8 +66,7 @@ namespace DGWStatusAgent
 
         private void ClientConnected(IAsyncResult iar)
         {
-            Object state = iar.AsyncState;
-            log.InfoFormat("PipeServer::ClientConnected: State[{0}]", state);
+            log.InfoFormat("PipeServer::ClientConnected: State[{0}]", iar.AsyncState);
 
             // Closing the pipe in Stop also completes a pending wait. The stopped flag keeps that
             // callback from ending the wait or reporting a connection.

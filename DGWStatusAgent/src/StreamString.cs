@@ -24,11 +24,7 @@ namespace DGWStatusAgent
 
         public string ReadString()
         {
-            int len = 0;
-            int tmp = 0;
-
-            tmp = ioStream.ReadByte();
-            len = tmp * 256;
+            int len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
             byte[] inBuffer = new byte[len];
             // A frame can arrive over several reads; reading stops early only at the stream's end.
@@ -50,7 +46,7 @@ namespace DGWStatusAgent
             // many bytes are written, and counted in the returned length.
             if (len > UInt16.MaxValue)
             {
-                len = (int)UInt16.MaxValue;
+                len = UInt16.MaxValue;
             }
             ioStream.WriteByte((byte)(len / 256));
             ioStream.WriteByte((byte)(len & 255));

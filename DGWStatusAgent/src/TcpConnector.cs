@@ -184,8 +184,7 @@ namespace DGWStatusAgent
                 _tcpClient.EndConnect(result);
                 // Linger on with a zero timeout means closing resets the connection at once and
                 // drops unsent data, instead of closing gracefully.
-                LingerOption lo = new LingerOption(true, 0);
-                _tcpClient.LingerState = lo;
+                _tcpClient.LingerState = new LingerOption(true, 0);
                 _stream = _tcpClient.GetStream();
                 log.InfoFormat("TcpConnector.ConnectCallback: TCP Connect successful with {0}:{1}", _remoteEndpoint.Address, _remoteEndpoint.Port);
                 if (LinkStatusChange != null)

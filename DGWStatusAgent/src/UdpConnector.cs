@@ -251,7 +251,7 @@ namespace DGWStatusAgent
                 if (_udpClient != null)
                 {
                     _udpClient.Close();
-                    ((IDisposable)_udpClient).Dispose();
+                    _udpClient.Dispose();
                     _udpClient = null;
                 }
             }
