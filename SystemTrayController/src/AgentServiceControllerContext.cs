@@ -23,7 +23,7 @@ namespace SystemTrayController
         private MenuItem _openLogFolderMenuItem;
         private MenuItem _configSvcMenuItem;
         private MenuItem _openConfigFolderMenuItem;
-        private MenuItem _applyConfigFolderMenuItem;
+        private MenuItem _applyConfigMenuItem;
         private PipeClient _pipeClient;                         // Pipe Client (IPC)
         private Control _uiControl;                             // Hands events from other threads to the UI thread
 
@@ -67,8 +67,8 @@ namespace SystemTrayController
             _openConfigFolderMenuItem = new MenuItem("Open Configuration Folder", OnConfigFolderMenuItem);
             _configSvcMenuItem.MenuItems.Add(_openConfigFolderMenuItem);
 
-            _applyConfigFolderMenuItem = new MenuItem("Apply Configuration", OnApplyConfigMenuItem);
-            _configSvcMenuItem.MenuItems.Add(_applyConfigFolderMenuItem);
+            _applyConfigMenuItem = new MenuItem("Apply Configuration", OnApplyConfigMenuItem);
+            _configSvcMenuItem.MenuItems.Add(_applyConfigMenuItem);
 
             // Add Context Menu
             _notifyIcon = new NotifyIcon();
@@ -76,7 +76,7 @@ namespace SystemTrayController
             // needed.
             _notifyIcon.Icon = new Icon(SystemIcons.Application, 40, 40);
             _notifyIcon.ContextMenu = new ContextMenu(new[] { _gwMenuItem, _logSvcMenuItem, _configSvcMenuItem, new MenuItem("Exit", Exit) });
-            _notifyIcon.Text = "MNIS Status Agent";
+            _notifyIcon.Text = AgentConstants.AGENTDISPLAYNAME;
             _notifyIcon.Visible = true;
 
             // The log level menu is checked from the registry before the icon is used, so the
@@ -133,7 +133,6 @@ namespace SystemTrayController
                 _uiControl.BeginInvoke(new EventArrivedEventHandler(OnSrvcEvent), sender, e);
                 return;
             }
-            string ClassName = e.NewEvent.ClassPath.ClassName;
             ManagementBaseObject newEvent = (ManagementBaseObject)e.NewEvent["TargetInstance"];
             string state = (string)newEvent["State"];
 
@@ -175,12 +174,10 @@ namespace SystemTrayController
         public void ChangeLogLevel(object sender, EventArgs e)
         {
             // Get the Log Level Registry key 
-            string KEY_NAME = "HKEY_LOCAL_MACHINE";
-            string SUBKEY = "Software\\Pritatro\\GARLEVIK Network Interface Service Status Agent";
-            string FULL_KEY = KEY_NAME + "\\" + SUBKEY;
+            string FULL_KEY = AgentConstants.LOCALMACHINEROOT + "\\" + AgentConstants.KEYPATH;
 
             // Set the default value
-            byte LogLevelValue = 1;
+            byte LogLevelValue = AgentConstants.LOGLEVEL1;
 
             // Based on the selected menu item set the byte value that needs to be stored in the LogLevel registry key
             MenuItem controlMenu = sender as MenuItem;
@@ -189,13 +186,13 @@ namespace SystemTrayController
             switch (controlMenu.Text)
             {
                 case "Level1":
-                    LogLevelValue = 1;
+                    LogLevelValue = AgentConstants.LOGLEVEL1;
                     break;
                 case "Level2":
-                    LogLevelValue = 2;
+                    LogLevelValue = AgentConstants.LOGLEVEL2;
                     break;
                 case "Level3":
-                    LogLevelValue = 3;
+                    LogLevelValue = AgentConstants.LOGLEVEL3;
                     break;
             }
 
@@ -204,7 +201,7 @@ namespace SystemTrayController
             {
                 // Registry.SetValue with a byte value stores REG_DWORD 1 to 3. Writing under HKLM
                 // needs elevation; on failure the menu simply keeps the old check.
-                Registry.SetValue(FULL_KEY, "LoggingLevel", LogLevelValue);
+                Registry.SetValue(FULL_KEY, AgentConstants.VALUENAME, LogLevelValue);
             }
             catch (Exception) { }
 
@@ -214,7 +211,7 @@ namespace SystemTrayController
                 ServiceController rtaServiceController = new ServiceController(AgentConstants.AGENTSERVICENAME);
                 // Custom service commands must be in the range 128 to 255; 128 is the code the
                 // service handles as "reload log level".
-                rtaServiceController.ExecuteCommand(128);
+                rtaServiceController.ExecuteCommand(AgentConstants.LOGGING_LEVEL_UPDATE);
                 rtaServiceController.Close();
                 rtaServiceController = null;
             }
@@ -228,37 +225,35 @@ namespace SystemTrayController
         public void GetLogLevel()
         {
             // Get the Log Level Registry key 
-            string KEY_NAME = "HKEY_LOCAL_MACHINE";
-            string SUBKEY = "Software\\Pritatro\\GARLEVIK Network Interface Service Status Agent";
-            string FULL_KEY = KEY_NAME + "\\" + SUBKEY;
+            string FULL_KEY = AgentConstants.LOCALMACHINEROOT + "\\" + AgentConstants.KEYPATH;
 
             // Get the value for the LogLevel registry key. Default LogLevel is 1
             try
             {
                 // Registry.GetValue returns null when the key is missing and the default (1) when
                 // only the value is missing, so both cases check Level1.
-                object X = Registry.GetValue(FULL_KEY, "LoggingLevel", (Byte)1);
+                object regLogLevelValue = Registry.GetValue(FULL_KEY, AgentConstants.VALUENAME, AgentConstants.LOGLEVEL1);
 
-                if (X != null)
+                if (regLogLevelValue != null)
                 {
-                    Byte logLevel = Convert.ToByte(X);
+                    Byte logLevel = Convert.ToByte(regLogLevelValue);
 
                     // Based on the currently set LogLevel registry key value update the corresponding menu item.
                     switch (logLevel)
                     {
-                        case 1:
+                        case AgentConstants.LOGLEVEL1:
                             _logLevel1SvcMenuItem.Checked = true;
                             _logLevel2SvcMenuItem.Checked = false;
                             _logLevel3SvcMenuItem.Checked = false;
                             break;
 
-                        case 2:
+                        case AgentConstants.LOGLEVEL2:
                             _logLevel1SvcMenuItem.Checked = false;
                             _logLevel2SvcMenuItem.Checked = true;
                             _logLevel3SvcMenuItem.Checked = false;
                             break;
 
-                        case 3:
+                        case AgentConstants.LOGLEVEL3:
                             _logLevel1SvcMenuItem.Checked = false;
                             _logLevel2SvcMenuItem.Checked = false;
                             _logLevel3SvcMenuItem.Checked = true;
@@ -370,7 +365,7 @@ namespace SystemTrayController
                 // show the state from before Stop.
                 rtaSvcController.Refresh();
 
-                timeout = TimeSpan.FromMilliseconds(500);
+                timeout = TimeSpan.FromMilliseconds(AgentConstants.STATUS_AGENT_SVC_CONTROLLER_CMD_TIMEOUT);
 
                 // A service still stopping is waited for, since Start would fail with
                 // InvalidOperationException before it has stopped.
@@ -451,7 +446,7 @@ namespace SystemTrayController
 
                         // Id 0 has no site state field, so a single space is used in the balloon,
                         // which would not show with empty text.
-                        if (id != 0)
+                        if (id != GWType.Invalid)
                         {
                             siteState = msgContent[2];
                         }

@@ -178,16 +178,15 @@ namespace SystemTrayController
             if (_incomingMessageBuffer.Count() > 1)
             {
                 // First byte in the message is the length of the message
-                var contentLength = _incomingMessageBuffer.GetRange(0, 1).ToArray();
-                int len = contentLength[0];
+                int len = _incomingMessageBuffer[0];
 
                 // Check if we have all the bytes
-                if (_incomingMessageBuffer.Count() >= contentLength[0] + 1)
+                if (_incomingMessageBuffer.Count() >= len + 1)
                 {
-                    returnData = _incomingMessageBuffer.GetRange(0, contentLength[0] + 1).ToArray();
+                    returnData = _incomingMessageBuffer.GetRange(0, len + 1).ToArray();
 
                     // Remove from the buffer
-                    _incomingMessageBuffer.RemoveRange(0, contentLength[0] + 1);
+                    _incomingMessageBuffer.RemoveRange(0, len + 1);
                 }
             }
             return returnData;

@@ -13,36 +13,17 @@ namespace System.Management
     {
         public WqlEventQuery(string eventClassName, TimeSpan withinInterval, string condition)
         {
-            EventClassName = eventClassName;
             WithinInterval = withinInterval;
             Condition = condition;
         }
 
-        public string EventClassName { get; private set; }
         public TimeSpan WithinInterval { get; private set; }
         public string Condition { get; private set; }
-    }
-
-    public class ManagementPath
-    {
-        public ManagementPath(string className)
-        {
-            ClassName = className;
-        }
-
-        public string ClassName { get; private set; }
     }
 
     public class ManagementBaseObject
     {
         private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
-
-        public ManagementBaseObject(string className)
-        {
-            ClassPath = new ManagementPath(className);
-        }
-
-        public ManagementPath ClassPath { get; private set; }
 
         public object this[string propertyName]
         {
@@ -89,10 +70,10 @@ namespace System.Management
             if (state == _lastState)
                 return;
             _lastState = state;
-            var service = new ManagementBaseObject("Win32_Service");
+            var service = new ManagementBaseObject();
             service["Name"] = serviceName;
             service["State"] = state;
-            var modification = new ManagementBaseObject(_query.EventClassName);
+            var modification = new ManagementBaseObject();
             modification["TargetInstance"] = service;
             EventArrived?.Invoke(this, new EventArrivedEventArgs(modification));
         }
